@@ -1,0 +1,60 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+
+namespace WindowsAgent.Deployment.Net
+{
+    public sealed class IPSegmentSubnet : IPSegment
+    {
+        private readonly IPAddress _address;
+        private readonly IPAddress _mask;
+
+        private IPSegmentRange range;
+
+        public IPSegmentSubnet(IPAddress address, byte mask)
+        {
+            if (address == null)
+            {
+                throw new ArgumentNullException("address");
+            }
+
+            _address = address;
+            var _bytes = BitConverter.GetBytes(mask >= 32 ? uint.MaxValue : ~(uint.MaxValue >> mask));
+            _mask = new IPAddress(Reverse(_bytes));
+        }
+        public IPSegmentSubnet(IPAddress address, IPAddress mask)
+        {
+            if (address == null)
+            {
+                throw new ArgumentNullException("address");
+            }
+
+            if (mask == null)
+            {
+                throw new ArgumentNullException("mask");
+            }
+            _address = address;
+            _mask = mask;
+        }
+
+        public override IList<IPAddress> GetAddresses()
+        {
+            var mask = BitConverter.ToUInt32(Reverse(_mask.GetAddressBytes()), 0);
+            var address = BitConverter.ToUInt32(Reverse(_address.GetAddressBytes()), 0);
+
+            var from = address & mask;
+            var to = address | ~mask;
+
+            var ifrom = new IPAddress(Reverse(BitConverter.GetBytes(from)));
+            var ito = new IPAddress(Reverse(BitConverter.GetBytes(to)));
+            range = new IPSegmentRange(ifrom, ito);
+            return range.GetAddresses();
+        }
+
+
+        public override bool Containt(IPAddress address)
+        {
+            return range.Containt(address);
+        }
+    }
+}

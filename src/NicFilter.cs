@@ -1,0 +1,34 @@
+using System;
+using System.Linq;
+using System.Management;
+using System.Net.NetworkInformation;
+using AlveNix.Cag.Core;
+using AlveNix.Cag.Core.Agent.ExtensionPoints;
+
+namespace WindowsAgent
+{
+    public class NicFilter : INicFilter
+    {
+        public NICInfo Filter()
+        {
+            var searcher = new ManagementObjectSearcher("root\\cimv2", "select * from Win32_NetworkAdapter");
+
+            var effective = searcher.Get()
+                .OfType<ManagementObject>()
+                .Where(x => !string.IsNullOrEmpty(x.GetPropertyValue("MACAddress") as string))
+                .Where(x => x.GetPropertyValue("PNPDeviceID").ToString().StartsWith("PCI", StringComparison.Ordinal))
+                .Select(x => new NICInfo
+                    {
+                        Name = x.GetPropertyValue("ProductName").ToString(),
+                        MacAddress = PhysicalAddress.Parse(x.GetPropertyValue("MACAddress").ToString().Replace(":", string.Empty)).GetAddressBytes(),
+                        PnpDeviceId = x.GetPropertyValue("PNPDeviceID").ToString()
+                    })
+                .Where(_ => DeviceIdConst.KnownNonUniqueMac.All(
+                    mac => !mac.SequenceEqual(_.MacAddress)
+                ))
+                .FirstOrDefault();
+            
+            return effective;
+        }
+    }
+}

@@ -1,0 +1,104 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Management;
+using NLog;
+
+namespace WindowsAgent
+{
+    internal class WmiServiceProcess : IDisposable
+    {
+        private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
+        private readonly ManagementBaseObject _manage;
+        private readonly string _pathName;
+        private readonly string _description;
+        private string _displayName;
+        private readonly string _serviceType;
+        private readonly string _startType;
+        private readonly int? _processId;
+
+        public WmiServiceProcess(string serviceName)
+        {
+            var escapedName = (serviceName ?? string.Empty).Replace("\\", "\\\\").Replace("\"", "\\\"");
+            using (var searcher = new ManagementObjectSearcher($"select * from Win32_Service where Name=\"{escapedName}\""))
+            {
+                var enumerator = searcher.Get().GetEnumerator();
+                if (enumerator.MoveNext())
+                {
+                    _manage = enumerator.Current;
+                    return;
+                }
+                throw new ApplicationException(string.Format(CultureInfo.InvariantCulture, @"WmiServiceProcess no service with name - {0}", serviceName));
+            }
+        }
+
+        public WmiServiceProcess(string pathName, string description, string serviceType, string startType, int processId)
+        {
+            _pathName = pathName;
+            _description = description;
+            _serviceType = serviceType;
+            _startType = startType;
+            _processId = processId;
+        }
+
+        public static Dictionary<string, WmiServiceProcess> GetAll()
+        {
+            var servicesDictionary = new Dictionary<string, WmiServiceProcess>();
+
+            using (ManagementObjectSearcher worker = new ManagementObjectSearcher("select Name, StartMode, ProcessId, ServiceType, PathName, Description from Win32_Service"))
+            {
+                try
+                {
+                    using (ManagementObjectCollection collection = worker.Get())
+                    {
+                        using (ManagementObjectCollection.ManagementObjectEnumerator enumerator = collection.GetEnumerator())
+                        {
+                            while (true)
+                            {
+                                try
+                                {
+                                    if (!enumerator.MoveNext())
+                                    {
+                                        break;
+                                    }
+                                    var manage = enumerator.Current;
+                                    if (manage != null)
+                                    {
+                                        var descriptionObject = manage["Description"];
+                                        var descriptionValue = (descriptionObject == null) ? string.Empty : descriptionObject.ToString();
+                                        servicesDictionary.Add(manage["Name"].ToString(), new WmiServiceProcess(manage["PathName"].ToString(), descriptionValue, manage["ServiceType"].ToString(), manage["StartMode"].ToString(), Convert.ToInt32(manage["ProcessId"], CultureInfo.InvariantCulture)));
+                                    }
+                                }
+                                catch (Exception ex)
+                                {
+                                    Logger.Warn(ex, "Failed to process service entry, skipping");
+                                }
+                            }
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Logger.Error(ex, "Exception during service enumeration");
+                }
+            }
+
+            return servicesDictionary;
+        }
+
+        public string PathName => !string.IsNullOrEmpty(_pathName) ? _pathName : (_manage["PathName"] == null ? string.Empty : _manage["PathName"].ToString());
+        public string Description => _manage != null && string.IsNullOrEmpty(_description) ? (_manage["Description"] == null ? string.Empty : _manage["Description"].ToString()) : _description;
+        public string DisplayName => _manage == null || !string.IsNullOrEmpty(_displayName) ? _displayName : (_displayName = _manage["DisplayName"] == null ? string.Empty : _manage["DisplayName"].ToString());
+        public string ServiceType => !string.IsNullOrEmpty(_serviceType) ? _serviceType : _manage["ServiceType"].ToString();
+        public string StartType => !string.IsNullOrEmpty(_startType) ? _startType : _manage["StartMode"].ToString();
+        public int ProcessId => _processId ?? Convert.ToInt32(_manage["ProcessId"], CultureInfo.InvariantCulture);
+
+        void IDisposable.Dispose()
+        {
+            if (_manage != null)
+            {
+                _manage.Dispose();
+            }
+        }
+    }
+}
