@@ -5,9 +5,9 @@ using System.Globalization;
 using System.Linq;
 using System.Management;
 using System.Text.RegularExpressions;
-using AlveNix.Mellalio.Core.Agent;
-using AlveNix.Mellalio.Core.Agent.ExtensionPoints;
-using AlveNix.Mellalio.Core.Util;
+using AlveNix.Cag.Core.Agent;
+using AlveNix.Cag.Core.Agent.ExtensionPoints;
+using AlveNix.Cag.Core.Util;
 using NLog;
 
 namespace WindowsAgent

@@ -1,9 +1,9 @@
 using System;
 using System.Collections;
 using System.Management;
-using AlveNix.Mellalio.Core.Agent;
-using AlveNix.Mellalio.Core.Agent.ExtensionPoints;
-using AlveNix.Mellalio.Core.Util;
+using AlveNix.Cag.Core.Agent;
+using AlveNix.Cag.Core.Agent.ExtensionPoints;
+using AlveNix.Cag.Core.Util;
 using NLog;
 
 namespace WindowsAgent

@@ -475,7 +475,7 @@ namespace WindowsAgent
             IList<ArpEntry> arpEntries = null;
             try
             {
-                arpEntries = ArpTable.GetArpEntries();
+                arpEntries = new Networking.ArpTable().GetEntries();
             }
             catch (Exception ex)
             {

@@ -11,8 +11,8 @@ using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Runtime.InteropServices;
-using AlveNix.Mellalio.Core.Agent.Networking;
-using AlveNix.Mellalio.Core.Util.Net;
+using AlveNix.Cag.Core.Agent.Networking;
+using AlveNix.Cag.Core.Util.Net;
 using WindowsAgent.Win32;
 using Network = WindowsAgent.Win32.NativeMethods.Network;
 

@@ -14,7 +14,7 @@ using AlveNix.Cag.Core.Util.Platform;
 using Microsoft.Win32;
 using NLog;
 using ProcessInfo = AlveNix.Cag.Core.Util.ProcessInfo;
-using AgentEnvironment = AlveNix.Cag.Core.Agent.Environment;
+using AgentEnvironment = AlveNix.Cag.Core.Agent.AgentEnvironment;
 using PlatformOperatingSystem = AlveNix.Cag.Core.Util.Platform.OperatingSystem;
 
 namespace WindowsAgent.EndpointSecurity.KasperskyLab

@@ -4,7 +4,7 @@ namespace WindowsAgent
     /// Defines constants that specify the type of event logging used with an application.
 
     /// </summary>
-    public enum MellalioEventLogEntryLevel
+    public enum CagEventLogEntryLevel
     {
         ///<summary>
         ///An error event. 
