@@ -104,7 +104,7 @@ namespace WindowsAgent
                     // sends.
                     var packet = new SNMPPacket
                                      {
-                                         PacketType = SnmpType.GetNextRequest,
+                                         PacketType = SnmpType.getRequest,
                                          Community = "public"
                                      };
 

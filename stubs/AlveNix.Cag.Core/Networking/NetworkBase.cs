@@ -1,0 +1,42 @@
+// Stand-in for the agent core's network service contracts: the INetwork the core resolves
+// (SnmpPrinterMonitor asks it for MAC addresses), the ARP table source and the base class of
+// the platform network service.
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using AlveNix.Cag.Core.Util.Net;
+
+namespace AlveNix.Cag.Core.Agent.Networking
+{
+    public interface INetwork
+    {
+        NetworkResource Scan(string userName, string password, NetworkResourceFoundEvent callback);
+        IEnumerable<NetworkResource> GetNetworkResources();
+        string GetMacAddress(IPAddress ipAddress);
+    }
+
+    public interface IArpTable
+    {
+        IList<ArpEntry> GetEntries();
+    }
+
+    public abstract class NetworkBase : INetwork
+    {
+        private readonly IArpTable _arpTable;
+
+        protected NetworkBase(IArpTable arpTable)
+        {
+            _arpTable = arpTable;
+        }
+
+        public abstract NetworkResource Scan(string userName, string password, NetworkResourceFoundEvent callback);
+
+        public abstract IEnumerable<NetworkResource> GetNetworkResources();
+
+        /// <summary>The MAC the ARP table holds for the address, or null.</summary>
+        public virtual string GetMacAddress(IPAddress ipAddress)
+        {
+            return _arpTable.GetEntries().Where(e => e.Address.Equals(ipAddress)).Select(e => e.MacAddress).FirstOrDefault();
+        }
+    }
+}
