@@ -6,6 +6,7 @@
  */
 using System.Runtime.InteropServices;
 using System;
+using WindowsAgent.Wsus;
 
 namespace WindowsAgent
 {

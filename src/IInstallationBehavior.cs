@@ -4,6 +4,7 @@
  */
 using System.Runtime.InteropServices;
 using System;
+using WindowsAgent.Wsus;
 
 namespace WindowsAgent
 {
