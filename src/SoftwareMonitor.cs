@@ -23,6 +23,7 @@ namespace WindowsAgent
         public SoftwareMonitor(IAudit audit)
         {
                 _audit = audit;
+                _windowsAudit = (Audit)audit;
         }
 
         public override MonitorSchedule Execute()
