@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.ComponentModel;
 using AlveNix.Cag.Core.Agent;
-using AlveNix.Cag.Core.Exceptions;
 using NLog;
 using System.Management;
 using System.Runtime.InteropServices;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using AlveNix.Cag.Core.Agent;
+using AlveNix.Cag.Core.Agent.DomainObjects;
 using AlveNix.Cag.Core.Agent.ExtensionPoints;
 using AlveNix.Cag.Core.Util;
 using Microsoft.Win32;

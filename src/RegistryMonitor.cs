@@ -2,6 +2,7 @@ using System;
 using AlveNix.Cag.Core;
 using AlveNix.Cag.Core.Agent.ExtensionPoints;
 using AlveNix.Cag.Core.Agent;
+using AlveNix.Cag.Core.Agent.DomainObjects;
 using AlveNix.Cag.Core.Util;
 
 namespace WindowsAgent

@@ -20,7 +20,6 @@ using AlveNix.Cag.Core.Agent;
 using AlveNix.Cag.Core.Util.Net;
 using NLog;
 using AlveNix.Cag.Core.Agent.Networking;
-using AlveNix.Cag.Core.Agent.Win32;
 using AlveNix.Cag.Core.Win32;
 using WindowsAgent.Win32;
 using Security = WindowsAgent.Win32.NativeMethods.Security;

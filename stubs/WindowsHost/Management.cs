@@ -85,6 +85,11 @@ namespace System.Management
 
         public ManagementPath Path { get; set; }
 
+        /// <summary>The stand-in machine is local and always reachable: nothing to connect.</summary>
+        public void Connect()
+        {
+        }
+
         internal string Namespace => Machine.Namespace(Path.NamespacePath);
     }
 
@@ -103,6 +108,11 @@ namespace System.Management
 
     public class SelectQuery : ObjectQuery
     {
+        public SelectQuery(string queryOrClassName)
+            : base(queryOrClassName.Trim().IndexOf(' ') < 0 ? "select * from " + queryOrClassName.Trim() : queryOrClassName)
+        {
+        }
+
         public SelectQuery(string className, string condition, string[] selectedProperties)
             : base("select " + (selectedProperties == null || selectedProperties.Length == 0 ? "*" : string.Join(", ", selectedProperties)) +
                    " from " + className + (string.IsNullOrEmpty(condition) ? string.Empty : " where " + condition))

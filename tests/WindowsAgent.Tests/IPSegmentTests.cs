@@ -14,6 +14,9 @@ namespace WindowsAgent.Tests
             var range = new IPSegmentRange(IPAddress.Parse("10.0.0.254"), IPAddress.Parse("10.0.1.1"));
             var subnet = new IPSegmentSubnet(IPAddress.Parse("192.168.1.6"), 30);
 
+            // A subnet knows its members before it has listed them.
+            Assert.True(subnet.Containt(IPAddress.Parse("192.168.1.4")));
+
             Assert.Equal(new[] { "10.0.0.254", "10.0.0.255", "10.0.1.0", "10.0.1.1" }, range.GetAddresses().Select(a => a.ToString()));
             Assert.Equal(new[] { "192.168.1.4", "192.168.1.5", "192.168.1.6", "192.168.1.7" }, subnet.GetAddresses().Select(a => a.ToString()));
             Assert.True(range.Containt(IPAddress.Parse("10.0.1.0")));

@@ -9,8 +9,6 @@ namespace WindowsAgent.Deployment.Net
         private readonly IPAddress _address;
         private readonly IPAddress _mask;
 
-        private IPSegmentRange range;
-
         public IPSegmentSubnet(IPAddress address, byte mask)
         {
             if (address == null)
@@ -39,6 +37,11 @@ namespace WindowsAgent.Deployment.Net
 
         public override IList<IPAddress> GetAddresses()
         {
+            return GetRange().GetAddresses();
+        }
+
+        private IPSegmentRange GetRange()
+        {
             var mask = BitConverter.ToUInt32(Reverse(_mask.GetAddressBytes()), 0);
             var address = BitConverter.ToUInt32(Reverse(_address.GetAddressBytes()), 0);
 
@@ -47,14 +50,13 @@ namespace WindowsAgent.Deployment.Net
 
             var ifrom = new IPAddress(Reverse(BitConverter.GetBytes(from)));
             var ito = new IPAddress(Reverse(BitConverter.GetBytes(to)));
-            range = new IPSegmentRange(ifrom, ito);
-            return range.GetAddresses();
+            return new IPSegmentRange(ifrom, ito);
         }
 
 
         public override bool Containt(IPAddress address)
         {
-            return range.Containt(address);
+            return GetRange().Containt(address);
         }
     }
 }

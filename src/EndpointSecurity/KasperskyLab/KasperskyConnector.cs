@@ -19,6 +19,8 @@ using PlatformOperatingSystem = AlveNix.Cag.Core.Util.Platform.OperatingSystem;
 
 namespace WindowsAgent.EndpointSecurity.KasperskyLab
 {
+    using EventLog = System.Diagnostics.EventLog;
+
     public sealed class KasperskyConnector : KasperskyCommandLineConnectorBase
     {
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
