@@ -2,9 +2,11 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using AlveNix.Cag.Core.Agent;
 using AlveNix.Cag.Core.Agent.ExtensionPoints;
+using Mono.Addins;
 
 namespace WindowsAgent
 {
+    [Extension]
     public class EventLog : IEventLog
     {
         public IEnumerable<EventLogInfoData> GetEventLogs()

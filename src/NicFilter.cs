@@ -4,9 +4,11 @@ using System.Management;
 using System.Net.NetworkInformation;
 using AlveNix.Cag.Core;
 using AlveNix.Cag.Core.Agent.ExtensionPoints;
+using Mono.Addins;
 
 namespace WindowsAgent
 {
+    [Extension]
     public class NicFilter : INicFilter
     {
         public NICInfo Filter()

@@ -14,9 +14,11 @@ using Microsoft.Win32;
 using System.Security.Principal;
 using System.Linq;
 using System.Collections;
+using Mono.Addins;
 
 namespace WindowsAgent
 {
+    [Extension]
     public class ProcessSupport : IProcess
     {
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();

@@ -9,9 +9,11 @@ using AlveNix.Cag.Core.Util;
 using AlveNix.Cag.Core.Win32;
 using NLog;
 using Microsoft.Win32;
+using Mono.Addins;
 
 namespace WindowsAgent
 {
+    [Extension]
     public class Vnc : ISetupVnc
     {
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();

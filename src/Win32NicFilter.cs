@@ -5,9 +5,11 @@ using System.Management;
 using System.Net.NetworkInformation;
 using AlveNix.Cag.Core;
 using AlveNix.Cag.Core.Agent.ExtensionPoints;
+using Mono.Addins;
 
 namespace WindowsAgent
 {
+    [Extension]
     public class Win32NicFilter : BaseNicFilter
     {
         public override NICInfo Filter()

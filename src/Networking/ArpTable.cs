@@ -14,10 +14,12 @@ using System.Runtime.InteropServices;
 using AlveNix.Cag.Core.Agent.Networking;
 using AlveNix.Cag.Core.Util.Net;
 using WindowsAgent.Win32;
+using Mono.Addins;
 using Network = WindowsAgent.Win32.NativeMethods.Network;
 
 namespace WindowsAgent.Networking
 {
+    [Extension]
     class ArpTable : IArpTable
     {
         public IList<ArpEntry> GetEntries()

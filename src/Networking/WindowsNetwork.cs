@@ -22,11 +22,13 @@ using NLog;
 using AlveNix.Cag.Core.Agent.Networking;
 using AlveNix.Cag.Core.Win32;
 using WindowsAgent.Win32;
+using Mono.Addins;
 using Security = WindowsAgent.Win32.NativeMethods.Security;
 using Network = WindowsAgent.Win32.NativeMethods.Network;
 
 namespace WindowsAgent.Networking
 {
+    [Extension]
     public class WindowsNetwork : NetworkBase
     {
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();

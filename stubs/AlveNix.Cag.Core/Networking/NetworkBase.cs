@@ -5,9 +5,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using AlveNix.Cag.Core.Util.Net;
+using Mono.Addins;
 
 namespace AlveNix.Cag.Core.Agent.Networking
 {
+    [TypeExtensionPoint]
     public interface INetwork
     {
         NetworkResource Scan(string userName, string password, NetworkResourceFoundEvent callback);
@@ -15,6 +17,7 @@ namespace AlveNix.Cag.Core.Agent.Networking
         string GetMacAddress(IPAddress ipAddress);
     }
 
+    [TypeExtensionPoint]
     public interface IArpTable
     {
         IList<ArpEntry> GetEntries();
