@@ -2,9 +2,11 @@ using System;
 using System.Diagnostics.Eventing.Reader;
 using AlveNix.Cag.Core.Agent.ExtensionPoints;
 using NLog;
+using Mono.Addins;
 
 namespace WindowsAgent
 {
+    [Extension]
     public class ShutdownWatcher : IShutdownWatcher, IDisposable
     {        
         public event EventHandler Shutdown;
