@@ -33,7 +33,17 @@ namespace Example
             foreach (var point in typeof(Monitor).Assembly.GetTypes().Where(t => t.IsInterface && t.IsDefined(typeof(TypeExtensionPointAttribute), false)))
             {
                 foreach (TypeExtensionNode node in AddinManager.GetExtensionNodes(point))
-                    container.Register(point, node.Type);
+                {
+                    try
+                    {
+                        container.Register(point, node.Type);
+                    }
+                    catch (TypeLoadException e)
+                    {
+                        // A Windows-only class (ShutdownWatcher: System.Diagnostics.Eventing.Reader) does not load on Mono.
+                        Console.Error.WriteLine("{0} not registered: {1}", node.Type.FullName, e.Message);
+                    }
+                }
             }
         }
 
