@@ -16,10 +16,12 @@ using AlveNix.Cag.Core.Agent.ESXiManagement;
 using AlveNix.Cag.Core.Agent.ExtensionPoints;
 using AlveNix.Cag.Core.Collections;
 using AlveNix.Cag.Core.Util;
+using Mono.Addins;
 using NLog;
 
 namespace WindowsAgent
 {
+    [Extension("/Core/Monitors", Id = "{FDB5F9B6-A3B3-4C35-9340-78AD2176F190}")]
     class ESXiCustomMonitor : Monitor<ESXiCustomMonitorData, ESXiCustomMonitorAlert>
     {
         #region types

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Management;
 using System.Text;
+using Mono.Addins;
 using NLog;
 using AlveNix.Cag.Core.Agent;
 using AlveNix.Cag.Core.Agent.ExtensionPoints;
@@ -15,6 +16,7 @@ namespace WindowsAgent
     /// <summary>
     /// Monitor discriptions available at http://msdn.microsoft.com/en-us/library/aa363240(v=vs.85).aspx
     /// </summary>
+    [Extension("/Core/Monitors", Id = "{860E8BE4-0123-4C4D-B3A2-4B7419FFB070}")]
     internal class SecurityCenterMonitor : Monitor<SecurityCenterMonitorData, SecurityCenterMonitorAlert>
     {
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();

@@ -17,10 +17,12 @@ using System.ServiceProcess;
 using AlveNix.Cag.Core.Agent;
 using AlveNix.Cag.Core.Agent.ExtensionPoints;
 using AlveNix.Cag.Core.Util;
+using Mono.Addins;
 using NLog;
 
 namespace WindowsAgent
 {
+    [Extension("/Core/Monitors", Id = "{1A455F45-B63A-481E-AD3B-E0913B19C422}")]
     internal class ServiceMonitor : Monitor<ServiceStatusMonitorData, ServiceStatusMonitorAlert>
     {
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
@@ -114,7 +116,7 @@ namespace WindowsAgent
                             serviceName: MonitorData.ServiceName,
                             status: _serviceController.Status);
 
-                        var serviceInfo = new WmiServiceProcess(MonitorData.ServiceName);
+                        var serviceInfo = new WmiServiceProcess(_serviceController.ServiceName);
                         if (serviceInfo != null)
                         {
                             // Display name and description are added as two lines of diagnostics

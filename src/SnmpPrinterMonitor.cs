@@ -13,11 +13,13 @@ using AlveNix.Cag.Core.Agent;
 using AlveNix.Cag.Core.Agent.ExtensionPoints;
 using AlveNix.Cag.Core.Util;
 using AlveNix.Cag.Core.Util.Net;
+using Mono.Addins;
 using NLog;
 using System.Collections;
 
 namespace WindowsAgent
 {
+    [Extension("/Core/Monitors", Id = "{C086D51A-5650-4684-ABEB-A35755469D41}")]
     class SnmpPrinterMonitor : Monitor<SnmpPrinterMonitorData, SnmpPrinterMonitorAlert>
     {
         #region Fields
