@@ -47,7 +47,15 @@ namespace WindowsAgent
 
         public override void Initialize(System.Collections.IDictionary settings)
         {
-            if(MonitorData?.Enabled ?? false) _netFwMgr = new NetFwMgr() as INetFwMgr;
+            try
+            {
+                if(MonitorData?.Enabled ?? false) _netFwMgr = new NetFwMgr() as INetFwMgr;
+            }
+            catch (Exception ex)
+            {
+                // Without the firewall COM server (not registered, or no COM off Windows) only the Security Center classes are read.
+                Logger.Warn(ex, "SecurityCenterMonitor");
+            }
 
             _productStatus = new Dictionary<PRODUCT_TYPE, IDictionary<string, SecurityCenterStatus>>
                                  {
