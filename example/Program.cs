@@ -96,6 +96,7 @@ namespace Example
                 Console.Error.WriteLine("usage: Example.exe MonitorName [Name=Value ...] [passes=N] [wait=SECONDS] [RetryCount=N]");
                 return 2;
             }
+            NLog.Config.SimpleConfigurator.ConfigureForConsoleLogging(NLog.LogLevel.Warn);
             Host.Start();
             var monitor = Host.CreateMonitor(args[0]);
             var passes = 3;

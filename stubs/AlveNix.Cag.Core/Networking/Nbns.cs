@@ -20,7 +20,7 @@ namespace AlveNix.Cag.Core.Util.Net
 
     public class NBNS
     {
-        private static readonly int Port = IpHelpers.PortFromEnvironment("CAG_NBNS_PORT", 137);
+        private static int Port => IpHelpers.PortFromEnvironment("CAG_NBNS_PORT", 137);
         private const int Timeout = 1000;
 
         public NBNSData SendNBNSPacket(string ip)

@@ -164,7 +164,7 @@ namespace AlveNix.Cag.Core.Util.Net
     /// <summary>A UDP socket for SNMP requests; one request at a time.</summary>
     public class SNMPSocket : IDisposable
     {
-        private static readonly int Port = IpHelpers.PortFromEnvironment("CAG_SNMP_PORT", 161);
+        private static int Port => IpHelpers.PortFromEnvironment("CAG_SNMP_PORT", 161);
         private static int _lastRequestId = Environment.TickCount & 0xFFFF;
         private readonly Socket _socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 
