@@ -2,9 +2,11 @@ using System;
 using AlveNix.Cag.Core.Agent.ExtensionPoints;
 using AlveNix.Cag.Core.Agent;
 using System.Collections;
+using Mono.Addins;
 
 namespace WindowsAgent
 {
+    [Extension("/Core/Monitors", Id = "{4170CA35-42B8-4188-BC6B-E92C80C89CA6}")]
     internal class CustomFieldsMonitor : AlveNix.Cag.Core.Agent.CustomFieldsMonitor
     {
         private volatile bool executeOnce = true;

@@ -8,10 +8,12 @@ using System.Text.RegularExpressions;
 using AlveNix.Cag.Core.Agent;
 using AlveNix.Cag.Core.Agent.ExtensionPoints;
 using AlveNix.Cag.Core.Util;
+using Mono.Addins;
 using NLog;
 
 namespace WindowsAgent
 {
+    [Extension("/Core/Monitors", Id = "{B3A9541A-F4A6-442B-8CA6-D10BB607C641}")]
     internal class EventLogMonitor : Monitor<EventLogMonitorData, EventLogMonitorAlert>
     {
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();

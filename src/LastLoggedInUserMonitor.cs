@@ -4,10 +4,12 @@ using System.Management;
 using AlveNix.Cag.Core.Agent;
 using AlveNix.Cag.Core.Agent.ExtensionPoints;
 using AlveNix.Cag.Core.Util;
+using Mono.Addins;
 using NLog;
 
 namespace WindowsAgent
 {
+    [Extension("/Core/Monitors", Id = "{9C71FE51-B3B0-4A1A-A7E7-4711683FAFF4}")]
     internal class LastLoggedInUserMonitor : Monitor
     {
         private ManagementEventWatcher _watcher;

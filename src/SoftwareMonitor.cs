@@ -9,9 +9,11 @@ using AlveNix.Cag.Core.Agent;
 using AlveNix.Cag.Core.Agent.ExtensionPoints;
 using AlveNix.Cag.Core.Util;
 using Microsoft.Win32;
+using Mono.Addins;
 
 namespace WindowsAgent
 {
+    [Extension("/Core/Monitors", Id = "{14D38998-B03B-43B8-9959-A302719F9F8F}")]
     internal class SoftwareMonitor : Monitor<SoftwareMonitorData, SoftwareMonitorAlert>
     {
         private static readonly NLog.Logger Logger = NLog.LogManager.GetCurrentClassLogger();
