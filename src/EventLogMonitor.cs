@@ -169,7 +169,6 @@ namespace WindowsAgent
                 if (_watcher != null)
                 {
                     _watcher.EventArrived -= WatcherFiredHandler;
-                    _watcher.Dispose();
                 }
             }
         }

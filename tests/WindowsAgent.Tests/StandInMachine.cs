@@ -1,0 +1,72 @@
+// Shared setup of the monitor tests: a stand-in machine file and a Mono event log store in a new temporary folder,
+// named through WINDOWSHOST_MACHINE and MONO_EVENTLOG_TYPE, the example host started, and monitors made from its nodes.
+using System;
+using System.Collections;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Thread = System.Threading.Thread;
+using System.Xml.Linq;
+using AlveNix.Cag.Core.Agent;
+using Example;
+
+namespace WindowsAgent.Tests
+{
+    internal sealed class StandInMachine : IDisposable
+    {
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "standin-" + Guid.NewGuid().ToString("N"));
+
+        public StandInMachine()
+        {
+            Directory.CreateDirectory(_folder);
+            Environment.SetEnvironmentVariable("WINDOWSHOST_MACHINE", Path.Combine(_folder, "machine.xml"));
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(_folder, "eventlog"));
+            Write(null);
+            Host.Start();
+        }
+
+        /// <summary>Writes the machine file: the logged-on user, and products given as "name/id/version".</summary>
+        public void Write(string userName, params string[] products)
+        {
+            Func<string, string, XElement> property = (name, value) =>
+                new XElement("property", new XAttribute("name", name), value == null ? null : new XAttribute("value", value));
+            new XElement("machine",
+                new XElement("instance", new XAttribute("class", "Win32_ComputerSystem"), property("Name", "HOST"), property("UserName", userName)),
+                products.Select(p => p.Split('/')).Select(p => new XElement("instance", new XAttribute("class", "Win32_Product"),
+                    property("Name", p[0]), property("IdentifyingNumber", p[1]), property("Version", p[2]))))
+                .Save(Path.Combine(_folder, "machine.xml"));
+        }
+
+        /// <summary>The monitor made by the host from its node, its MonitorData set from "Name=Value" pairs, initialized.</summary>
+        public static Monitor Start(string name, params string[] settings)
+        {
+            var monitor = Host.CreateMonitor(name);
+            foreach (var pair in settings.Select(s => s.Split(new[] { '=' }, 2)))
+                Host.Set(monitor.MonitorData, pair[0], pair[1]);
+            monitor.Initialize(new Hashtable { { "RetryCount", 1 } });
+            return monitor;
+        }
+
+        public static void Log(string log, string source, EventLogEntryType type, int code, string message)
+        {
+            if (!System.Diagnostics.EventLog.SourceExists(source))
+                System.Diagnostics.EventLog.CreateEventSource(source, log);
+            System.Diagnostics.EventLog.WriteEntry(source, message, type, code);
+        }
+
+        public static bool WaitFor(Func<bool> condition, double seconds)
+        {
+            var end = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition() && DateTime.UtcNow < end)
+                Thread.Sleep(100);
+            return condition();
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("WINDOWSHOST_MACHINE", null);
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", null);
+            Directory.Delete(_folder, true);
+        }
+    }
+}
