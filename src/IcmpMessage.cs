@@ -29,7 +29,6 @@ namespace WindowsAgent
         {
             Type = buffer[offset];
             Code = buffer[offset + 1];
-            Checksum = (ushort)((buffer[offset + 2] << 8) | buffer[offset + 3]);
             _identifier = (ushort)((buffer[offset + 4] << 8) | buffer[offset + 5]);
             _sequenceNumber = (ushort)((buffer[offset + 6] << 8) | buffer[offset + 7]);
             _data = new byte[Math.Max(0, Math.Min(length, buffer.Length) - offset - HeaderLength)];
@@ -39,8 +38,6 @@ namespace WindowsAgent
         public byte Type { get; private set; }
 
         public byte Code { get; private set; }
-
-        public ushort Checksum { get; private set; }
 
         public byte[] GetBytes()
         {
@@ -63,9 +60,9 @@ namespace WindowsAgent
             {
                 sum = (sum & 0xFFFF) + (sum >> 16);
             }
-            Checksum = (ushort)~sum;
-            bytes[2] = (byte)(Checksum >> 8);
-            bytes[3] = (byte)Checksum;
+            var checksum = (ushort)~sum;
+            bytes[2] = (byte)(checksum >> 8);
+            bytes[3] = (byte)checksum;
             return bytes;
         }
     }
@@ -76,14 +73,7 @@ namespace WindowsAgent
     public enum Type : byte
     {
         EchoReply = 0,
-        DestinationUnreachable = 3,
-        SourceQuench = 4,
-        Redirect = 5,
-        EchoRequest = 8,
-        TimeExceeded = 11,
-        ParameterProblem = 12,
-        TimestampRequest = 13,
-        TimestampReply = 14
+        EchoRequest = 8
     }
 
     /// <summary>

@@ -1,4 +1,4 @@
-// Stand-in for the agent core's SNMP client: SNMP v1 Get/GetNext with one variable binding over
+// Stand-in for the agent core's SNMP client: SNMP v1 Get with one variable binding over
 // UDP (BER-encoded), with timeouts and retries. The agent port is 161 unless CAG_SNMP_PORT says
 // otherwise.
 using System;
@@ -16,7 +16,6 @@ namespace AlveNix.Cag.Core.Util.Net
     public enum SnmpType
     {
         getRequest = 0xA0,
-        GetNextRequest = 0xA1,
         GetResponse = 0xA2
     }
 

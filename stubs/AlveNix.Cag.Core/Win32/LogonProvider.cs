@@ -4,10 +4,7 @@ namespace AlveNix.Cag.Core.Win32
     public enum LogonProvider
     {
         Default = 0,
-        WinNT35 = 1,
-        WinNT40 = 2,
-        WinNT50 = 3,
-        // LOGON32_LOGON_NEW_CREDENTIALS is served by the WinNT50 provider.
-        NewCredentials = WinNT50
+        // LOGON32_PROVIDER_WINNT50, the provider that serves LOGON32_LOGON_NEW_CREDENTIALS.
+        NewCredentials = 3
     }
 }

@@ -5,10 +5,6 @@ namespace AlveNix.Cag.Core.Win32
     {
         Interactive = 2,
         Network = 3,
-        Batch = 4,
-        Service = 5,
-        Unlock = 7,
-        NetworkCleartext = 8,
         NewCredentials = 9
     }
 }

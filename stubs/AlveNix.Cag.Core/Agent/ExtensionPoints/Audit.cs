@@ -41,14 +41,12 @@ namespace AlveNix.Cag.Core.Agent.ExtensionPoints
     {
         public AuditValues(AuditFieldId fieldId, string registryKey, string registryValueName, string wmiClass)
         {
-            FieldId = fieldId;
             RegistryKey = registryKey;
             RegistryValueName = registryValueName;
             WmiClass = wmiClass;
             Values = new List<AuditFieldValue>();
         }
 
-        public AuditFieldId FieldId { get; private set; }
         public string RegistryKey { get; private set; }
         public string RegistryValueName { get; private set; }
         public string WmiClass { get; private set; }

@@ -21,28 +21,16 @@ namespace AlveNix.Cag.Core.Agent
             AutoResolveCheckTime = timeTaken;
         }
 
+        /// <summary>Takes the settings the server gets with the alert (instance, schedule, severity, response, auto-resolve); only the threshold is shown here.</summary>
         protected MonitorAlert(int instanceId, DateTime timeTaken, MonitorSchedule schedule, float threshold, int severity,
             bool createsTicket, bool sendsEmails, int autoResolveMinutes)
             : this(timeTaken)
         {
-            InstanceID = instanceId;
-            Schedule = schedule;
             Threshold = threshold;
-            Severity = severity;
-            CreatesTicket = createsTicket;
-            SendsEmails = sendsEmails;
-            AutoResolveMinutes = autoResolveMinutes;
         }
 
-        public int InstanceID { get; private set; }
         public DateTime TimeTaken { get; set; }
-        /// <summary>The schedule of the monitor that raised the alert.</summary>
-        public MonitorSchedule Schedule { get; private set; }
         public float Threshold { get; private set; }
-        public int Severity { get; private set; }
-        public bool CreatesTicket { get; private set; }
-        public bool SendsEmails { get; private set; }
-        public int AutoResolveMinutes { get; private set; }
         public AlertStatus AlertStatus { get; set; }
         /// <summary>When the alert was raised; auto-resolve counts AutoResolveMinutes from here.</summary>
         public DateTime AutoResolveCheckTime { get; private set; }
