@@ -59,7 +59,7 @@ namespace WindowsAgent
                         checkCount++;
                     }
 
-                    if (checkCount != maxChecks)
+                    if (exceptionMessage.Length == 0)
                     {
                         isException = true;
                     }
@@ -89,6 +89,10 @@ namespace WindowsAgent
 
         public void StopVnc()
         {
+            if (VncService.RunningFromManual)
+            {
+                VncService.StopService();
+            }
         }
 
         private void SetSoftwareSASGeneration()

@@ -206,24 +206,34 @@ namespace WindowsAgent.Tests
         }
 
         [Fact]
-        public void VncSetupStartsTheServiceAndWaitsForItsPort()
+        public void VncSetupStartsTheServiceAndWaitsForItsPortAndStopVncStopsOnlyWhatItStarted()
         {
             TcpListener listener = null;
-            using (new StandInMachine(Service("uvnc_service", "Stopped")))
-            using (var timer = new Timer(_ => { listener = new TcpListener(IPAddress.Loopback, 5900); listener.Start(); }, null, 1500, Timeout.Infinite))
+            try
             {
-                try
+                // The port opens between the ninth and the last of the ten checks, one per second.
+                using (new StandInMachine(Service("uvnc_service", "Stopped")))
+                using (var timer = new Timer(_ => { listener = new TcpListener(IPAddress.Loopback, 5900); listener.Start(); }, null, 9500, Timeout.Infinite))
                 {
                     Resolve<ISetupVnc>().Setup();
 
                     Assert.NotNull(listener);
                     Assert.Equal(ServiceControllerStatus.Running, new ServiceController("uvnc_service").Status);
                     Assert.True(VncService.RunningFromManual);
+                    Resolve<ISetupVnc>().StopVnc();
+                    Assert.Equal(ServiceControllerStatus.Stopped, new ServiceController("uvnc_service").Status);
                 }
-                finally
+                // A service that was already running is left running.
+                using (new StandInMachine(Service("uvnc_service", "Running")))
                 {
-                    listener?.Stop();
+                    Resolve<ISetupVnc>().Setup();
+                    Resolve<ISetupVnc>().StopVnc();
+                    Assert.Equal(ServiceControllerStatus.Running, new ServiceController("uvnc_service").Status);
                 }
+            }
+            finally
+            {
+                listener?.Stop();
             }
         }
 
