@@ -47,11 +47,11 @@ namespace Example
             }
         }
 
-        /// <summary>Creates the monitor whose /Core/Monitors node has the given class name or Id, through TinyIoC.</summary>
+        /// <summary>Creates the monitor whose /Core/Monitors node has the given class name, through TinyIoC.</summary>
         public static Monitor CreateMonitor(string name)
         {
             var node = AddinManager.GetExtensionNodes("/Core/Monitors").Cast<TypeExtensionNode>()
-                .FirstOrDefault(n => n.Type.Name == name || n.Id == name);
+                .FirstOrDefault(n => n.Type.Name == name);
             if (node == null)
                 throw new ArgumentException("No monitor named " + name + " in /Core/Monitors");
             return (Monitor)TinyIoCContainer.Current.Resolve(node.Type);

@@ -72,16 +72,14 @@ namespace WindowsAgent
     /// </summary>
     public enum Type : byte
     {
-        EchoReply = 0,
         EchoRequest = 8
     }
 
     /// <summary>
-    /// ICMP codes; echo request and reply carry code 0.
+    /// ICMP codes; an echo request carries code 0.
     /// </summary>
     public enum Code : byte
     {
-        EchoReply = 0,
         EchoRequest = 0
     }
 }

@@ -65,47 +65,25 @@ namespace WindowsAgent.Win32
         {
             public enum ResourceScope
             {
-                Connected = 1,
-                GlobalNetwork = 2,
-                Remembered = 3,
-                Recent = 4,
-                Context = 5
+                GlobalNetwork = 2
             }
 
             public enum ResourceType
             {
-                Any = 0,
-                Disk = 1,
-                Print = 2,
-                Reserved = 8
+                Any = 0
             }
 
             [Flags]
             public enum ResourceUsage
             {
-                Any = 0x00000000,
-                Connectable = 0x00000001,
-                Container = 0x00000002,
-                NoLocalDevice = 0x00000004,
-                Sibling = 0x00000008,
-                Attached = 0x00000010,
-                All = Connectable | Container | Attached
+                Container = 0x00000002
             }
 
             public enum ResourceDisplayType
             {
-                Generic = 0,
                 Domain = 1,
                 Server = 2,
-                Share = 3,
-                File = 4,
-                Group = 5,
-                Network = 6,
-                Root = 7,
-                ShareAdmin = 8,
-                Directory = 9,
-                Tree = 10,
-                NdsContainer = 11
+                Network = 6
             }
 
             // NETRESOURCE

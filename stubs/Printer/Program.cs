@@ -1,5 +1,5 @@
 /*
- * Stand-in for a network printer. Answers SNMP v1 GetRequest/GetNextRequest (community "public")
+ * Stand-in for a network printer. Answers SNMP v1 GetRequest (community "public")
  * for the Printer-MIB prtMarkerSuppliesTable columns 1.3.6.1.2.1.43.11.1.1.{2 index, 8 max
  * capacity, 9 level}.1.{marker}, and NBNS node status queries, on 127.0.0.1. Ports come from
  * CAG_SNMP_PORT (default 161) and CAG_NBNS_PORT (default 137). The state file named on the
@@ -90,45 +90,30 @@ namespace Printer
             var message = Children(request, 0, request.Length).Single();
             var fields = Children(request, message.Item2, message.Item3);
             var pdu = fields[2];
-            if (Integer(request, fields[0]) != 0 || Encoding.ASCII.GetString(request, fields[1].Item2, fields[1].Item3) != "public" || (pdu.Item1 != 0xA0 && pdu.Item1 != 0xA1))
+            if (Integer(request, fields[0]) != 0 || Encoding.ASCII.GetString(request, fields[1].Item2, fields[1].Item3) != "public" || pdu.Item1 != 0xA0)
             {
                 return null;
             }
             var pduFields = Children(request, pdu.Item2, pdu.Item3);
             var binding = Children(request, pduFields[3].Item2, pduFields[3].Item3).Single();
             var oidField = Children(request, binding.Item2, binding.Item3)[0];
-            var oid = DecodeOid(request, oidField.Item2, oidField.Item3);
+            var oid = string.Join(".", DecodeOid(request, oidField.Item2, oidField.Item3));
 
-            var mib = new SortedDictionary<uint[], int>(Comparer<uint[]>.Create(Compare));
+            var mib = new Dictionary<string, int>();
             foreach (var f in State().Where(f => f[0] == "marker" && f.Length == 4))
             {
-                var index = uint.Parse(f[1], CultureInfo.InvariantCulture);
-                mib[new uint[] { 1, 3, 6, 1, 2, 1, 43, 11, 1, 1, 2, 1, index }] = (int)index;
-                mib[new uint[] { 1, 3, 6, 1, 2, 1, 43, 11, 1, 1, 8, 1, index }] = int.Parse(f[2], CultureInfo.InvariantCulture);
-                mib[new uint[] { 1, 3, 6, 1, 2, 1, 43, 11, 1, 1, 9, 1, index }] = int.Parse(f[3], CultureInfo.InvariantCulture);
+                mib["1.3.6.1.2.1.43.11.1.1.2.1." + f[1]] = int.Parse(f[1], CultureInfo.InvariantCulture);
+                mib["1.3.6.1.2.1.43.11.1.1.8.1." + f[1]] = int.Parse(f[2], CultureInfo.InvariantCulture);
+                mib["1.3.6.1.2.1.43.11.1.1.9.1." + f[1]] = int.Parse(f[3], CultureInfo.InvariantCulture);
             }
 
-            var found = pdu.Item1 == 0xA0
-                ? mib.Where(e => Compare(e.Key, oid) == 0)
-                : mib.Where(e => Compare(e.Key, oid) > 0);
-            var hit = found.Select(e => new { e.Key, e.Value }).FirstOrDefault();
+            int found;
+            var hit = mib.TryGetValue(oid, out found);
             // noSuchName (2) at index 1 with the asked OID and NULL when there is nothing to give.
-            var value = hit != null ? Tlv(0x02, IntegerBytes(hit.Value)) : Tlv(0x05);
-            var varBind = Tlv(0x30, Tlv(0x06, EncodeOid(hit != null ? hit.Key : oid)), value);
-            var response = Tlv(0xA2, Raw(request, pduFields[0]), Tlv(0x02, IntegerBytes(hit != null ? 0 : 2)), Tlv(0x02, IntegerBytes(hit != null ? 0 : 1)), Tlv(0x30, varBind));
+            var value = hit ? Tlv(0x02, IntegerBytes(found)) : Tlv(0x05);
+            var varBind = Tlv(0x30, Raw(request, oidField), value);
+            var response = Tlv(0xA2, Raw(request, pduFields[0]), Tlv(0x02, IntegerBytes(hit ? 0 : 2)), Tlv(0x02, IntegerBytes(hit ? 0 : 1)), Tlv(0x30, varBind));
             return Tlv(0x30, Raw(request, fields[0]), Raw(request, fields[1]), response);
-        }
-
-        private static int Compare(uint[] a, uint[] b)
-        {
-            for (var i = 0; i < Math.Min(a.Length, b.Length); i++)
-            {
-                if (a[i] != b[i])
-                {
-                    return a[i].CompareTo(b[i]);
-                }
-            }
-            return a.Length.CompareTo(b.Length);
         }
 
         // (tag, content start, content length) of each element between start and start + length.
@@ -195,24 +180,6 @@ namespace Printer
                 }
             }
             return arcs.ToArray();
-        }
-
-        private static byte[] EncodeOid(uint[] oid)
-        {
-            var bytes = new List<byte> { (byte)(oid[0] * 40 + oid[1]) };
-            foreach (var arc in oid.Skip(2))
-            {
-                var septets = new List<byte>();
-                var v = arc;
-                do
-                {
-                    septets.Insert(0, (byte)((v & 0x7F) | (septets.Count > 0 ? 0x80u : 0u)));
-                    v >>= 7;
-                }
-                while (v > 0);
-                bytes.AddRange(septets);
-            }
-            return bytes.ToArray();
         }
 
         private static byte[] Tlv(byte tag, params byte[][] parts)

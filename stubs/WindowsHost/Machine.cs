@@ -1,7 +1,7 @@
 // Stand-in machine behind the WMI and service control manager stand-ins: the XML machine file named by
 // WINDOWSHOST_MACHINE (re-read on every query, written back on service start/stop), Win32_Process from
 // /proc, Win32_NTLogEvent from Mono's event log, RegistryValueChangeEvent from Mono's registry, and a
-// small WQL: select <*|a, b> from Class [within n] [where ...] with = <> != < > <= >= isa, and, or, not.
+// small WQL: select <*|a, b> from Class [within n] [where ...] with =, >, isa, and, or and parentheses.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -100,19 +100,13 @@ namespace WindowsHost
 
         internal static PropertyData Prop(string name, object value) => new PropertyData(name, value);
 
-        /// <summary>A file value as its CIM type: boolean, uint8/16/32/64, sint16/32/64; anything else (string, datetime) stays a string.</summary>
+        /// <summary>A file value as its CIM type: boolean, uint32; anything else (string, datetime) stays a string.</summary>
         private static PropertyData Typed(string name, string value, string type)
         {
             switch (value == null ? null : type)
             {
                 case "boolean": return Prop(name, bool.Parse(value));
-                case "uint8": return Prop(name, byte.Parse(value, CultureInfo.InvariantCulture));
-                case "uint16": return Prop(name, ushort.Parse(value, CultureInfo.InvariantCulture));
                 case "uint32": return Prop(name, uint.Parse(value, CultureInfo.InvariantCulture));
-                case "uint64": return Prop(name, ulong.Parse(value, CultureInfo.InvariantCulture));
-                case "sint16": return Prop(name, short.Parse(value, CultureInfo.InvariantCulture));
-                case "sint32": return Prop(name, int.Parse(value, CultureInfo.InvariantCulture));
-                case "sint64": return Prop(name, long.Parse(value, CultureInfo.InvariantCulture));
                 default: return Prop(name, value);
             }
         }
@@ -143,17 +137,14 @@ namespace WindowsHost
                     var fields = stat.Substring(stat.LastIndexOf(')') + 2).Split(' ');
                     var buffer = new byte[4096];
                     var length = readlink(dir + "/exe", buffer, buffer.Length);
-                    var args = File.ReadAllText(dir + "/cmdline").TrimEnd('\0').Split('\0');
                     var created = boot.AddSeconds(ulong.Parse(fields[19], CultureInfo.InvariantCulture) / 100.0);
                     list.Add(Obj(Cimv2, "Win32_Process", new[]
                     {
                         Prop("ProcessId", pid),
                         Prop("ParentProcessId", uint.Parse(fields[1], CultureInfo.InvariantCulture)),
-                        Prop("Name", name),
                         Prop("Caption", name),
                         Prop("CreationDate", ManagementDateTimeConverter.ToDmtfDateTime(created)),
                         Prop("ExecutablePath", length > 0 ? Encoding.UTF8.GetString(buffer, 0, length) : null),
-                        Prop("CommandLine", args[0].Length == 0 ? null : string.Join(" ", args.Select(a => a.Contains(" ") ? "\"" + a + "\"" : a))),
                     }));
                 }
                 catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
@@ -180,16 +171,10 @@ namespace WindowsHost
                             Prop("RecordNumber", (uint)e.Index),
                             Prop("SourceName", e.Source),
                             Prop("EventCode", (ushort)(e.InstanceId & 0xFFFF)),
-                            Prop("EventIdentifier", (uint)e.InstanceId),
-                            Prop("EventType", (byte)(type == EventLogEntryType.Error ? 1 : type == EventLogEntryType.Warning ? 2 : type == EventLogEntryType.Information ? 3 : type == EventLogEntryType.SuccessAudit ? 4 : 5)),
                             Prop("Type", type == EventLogEntryType.SuccessAudit ? "Audit Success" : type == EventLogEntryType.FailureAudit ? "Audit Failure" : type.ToString()),
-                            Prop("Category", (ushort)e.CategoryNumber),
                             Prop("Message", e.Message),
                             Prop("InsertionStrings", e.ReplacementStrings),
                             Prop("TimeGenerated", ManagementDateTimeConverter.ToDmtfDateTime(e.TimeGenerated)),
-                            Prop("TimeWritten", ManagementDateTimeConverter.ToDmtfDateTime(e.TimeWritten)),
-                            Prop("ComputerName", e.MachineName),
-                            Prop("User", e.UserName),
                         }));
                     }
                 }
@@ -228,9 +213,7 @@ namespace WindowsHost
                     throw new NotSupportedException("Event query without 'TargetInstance isa': " + query);
                 }
                 _read = () => Keyed(Machine.Instances(ns, q.IsaClass));
-                _make = (kind, old, now) => !Machine.Eq(kind, q.ClassName) ? null : Machine.Obj(ns, q.ClassName, kind == "__InstanceModificationEvent"
-                    ? new[] { Machine.Prop("TargetInstance", now), Machine.Prop("PreviousInstance", old) }
-                    : new[] { Machine.Prop("TargetInstance", now ?? old) });
+                _make = (kind, old, now) => !Machine.Eq(kind, q.ClassName) ? null : Machine.Obj(ns, q.ClassName, new[] { Machine.Prop("TargetInstance", now ?? old) });
             }
             _last = _read();
         }
@@ -302,7 +285,7 @@ namespace WindowsHost
             string.Join("\n", o.Properties.Cast<PropertyData>().Select(p => p.Name + "=" + Wql.Text(p.Value)));
     }
 
-    /// <summary>A parsed WQL query; the where clause becomes a predicate over an object (dotted names reach embedded objects).</summary>
+    /// <summary>A parsed WQL query; the where clause becomes a predicate over an object.</summary>
     internal sealed class Wql
     {
         private static readonly Regex Dmtf = new Regex(@"^\d{14}\.\d{6}[+-]\d{3}$");
@@ -394,8 +377,8 @@ namespace WindowsHost
                 }
                 else
                 {
-                    i += i + 1 < s.Length && new[] { "<>", "<=", ">=", "!=" }.Contains(s.Substring(i, 2)) ? 2 : 1;
-                    tokens.Add(new KeyValuePair<char, string>('o', s.Substring(start, i - start)));
+                    i++;
+                    tokens.Add(new KeyValuePair<char, string>('o', c.ToString()));
                 }
             }
             return tokens;
@@ -440,26 +423,20 @@ namespace WindowsHost
             return left;
         }
 
-        // A comma joins conditions as AND, which also reads the keys of an object path (A='x',B='y').
         private Func<ManagementBaseObject, bool> And()
         {
-            var left = Not();
-            while (Accept("and") || Accept(","))
+            var left = Group();
+            while (Accept("and"))
             {
                 var a = left;
-                var b = Not();
+                var b = Group();
                 left = o => a(o) && b(o);
             }
             return left;
         }
 
-        private Func<ManagementBaseObject, bool> Not()
+        private Func<ManagementBaseObject, bool> Group()
         {
-            if (Accept("not"))
-            {
-                var inner = Not();
-                return o => !inner(o);
-            }
             if (Accept("("))
             {
                 var inner = Or();
@@ -475,7 +452,7 @@ namespace WindowsHost
             var left = Operand();
             if (Accept("isa"))
             {
-                var className = _tokens[_next].Key == 's' ? Take('s') : Take('i');
+                var className = Take('s');
                 IsaClass = IsaClass ?? className;
                 return o => left(o) is ManagementBaseObject m && Machine.Eq(m.ClassPath.ClassName, className);
             }
@@ -502,16 +479,7 @@ namespace WindowsHost
                 return o => number;
             }
             var name = Take('i');
-            if (Machine.Eq(name, "true") || Machine.Eq(name, "false"))
-            {
-                var flag = bool.Parse(name);
-                return o => flag;
-            }
-            if (Machine.Eq(name, "null"))
-            {
-                return o => null;
-            }
-            return o => name.Split('.').Aggregate((object)o, (value, part) => (value as ManagementBaseObject)?[part]);
+            return o => o[name];
         }
 
         private static bool Test(object a, object b, string op)
@@ -523,11 +491,7 @@ namespace WindowsHost
             int c;
             try
             {
-                if (a is bool || b is bool)
-                {
-                    c = Convert.ToBoolean(a, CultureInfo.InvariantCulture) == Convert.ToBoolean(b, CultureInfo.InvariantCulture) ? 0 : 1;
-                }
-                else if (!(a is string) || !(b is string))
+                if (!(a is string) || !(b is string))
                 {
                     c = Convert.ToDecimal(a, CultureInfo.InvariantCulture).CompareTo(Convert.ToDecimal(b, CultureInfo.InvariantCulture));
                 }
@@ -547,12 +511,7 @@ namespace WindowsHost
             switch (op)
             {
                 case "=": return c == 0;
-                case "<>":
-                case "!=": return c != 0;
-                case "<": return c < 0;
                 case ">": return c > 0;
-                case "<=": return c <= 0;
-                case ">=": return c >= 0;
                 default: throw new FormatException("Invalid query operator " + op);
             }
         }

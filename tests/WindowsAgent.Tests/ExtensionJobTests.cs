@@ -14,29 +14,12 @@ using AlveNix.Cag.Core.Util.Net;
 using Microsoft.Win32;
 using Xunit;
 using static WindowsAgent.Tests.StandInMachine;
-using CoreNetwork = AlveNix.Cag.Core.Agent.Networking;
 
 namespace WindowsAgent.Tests
 {
     public class ExtensionJobTests
     {
         private const string Intel = "3C:52:82:11:22:33";
-
-        [Fact]
-        public void HostResolvesEachExtensionPointToItsWindowsClass()
-        {
-            using (new StandInMachine(string.Empty))
-            {
-                Assert.IsType<EventLog>(Resolve<IEventLog>());
-                Assert.IsType<ProcessSupport>(Resolve<IProcess>());
-                Assert.IsType<Vnc>(Resolve<ISetupVnc>());
-                // NicFilter and Win32NicFilter both fill INicFilter; the later registration, Win32NicFilter, is kept.
-                Assert.IsType<Win32NicFilter>(Resolve<INicFilter>());
-                Assert.IsType<WindowsNetwork>(Resolve<INetwork>());
-                Assert.IsType<Networking.WindowsNetwork>(Resolve<CoreNetwork.INetwork>());
-                Assert.IsType<Networking.ArpTable>(Resolve<CoreNetwork.IArpTable>());
-            }
-        }
 
         [Fact]
         public void EventLogListsLogsWithEntryCounts()

@@ -5,6 +5,7 @@ using System.ServiceProcess;
 using AlveNix.Cag.Core.Agent;
 using AlveNix.Cag.Core.Util.Net;
 using Xunit;
+using static WindowsAgent.Tests.StandInMachine;
 
 namespace WindowsAgent.Tests
 {
@@ -19,7 +20,7 @@ namespace WindowsAgent.Tests
         public void ServiceMonitorBindsTheFirstMatchAndRaisesPastFailSampleCount()
         {
             using (new Polling.Input("WINDOWSHOST_MACHINE", Services))
-            using (var monitor = Polling.Start("ServiceMonitor", "ServiceName=Spool%", "AlertStatus=Stopped", "RespondOnThresholdOnly=true", "FailSampleCount=1"))
+            using (var monitor = Start("ServiceMonitor", "ServiceName=Spool%", "AlertStatus=Stopped", "RespondOnThresholdOnly=true", "FailSampleCount=1"))
             {
                 monitor.Execute();
                 Assert.Equal(0, monitor.AlertCount);
@@ -35,7 +36,7 @@ namespace WindowsAgent.Tests
         public void ServiceMonitorWithoutThresholdKeepsOneAlertCurrentAndStopsARunningService()
         {
             using (new Polling.Input("WINDOWSHOST_MACHINE", Services))
-            using (var monitor = Polling.Start("ServiceMonitor", "ServiceName=W32Time", "AlertStatus=Running", "TakeAction=true"))
+            using (var monitor = Start("ServiceMonitor", "ServiceName=W32Time", "AlertStatus=Running", "TakeAction=true"))
             {
                 monitor.Execute();
                 Assert.Equal(ServiceControllerStatus.Running, ((ServiceStatusMonitorAlert)monitor.AlertsQueue.Single()).Status);
@@ -51,7 +52,7 @@ namespace WindowsAgent.Tests
         public void ServiceMonitorStartsAStoppedServiceAndResolvesOnlyAfterAutoResolveMinutes(int raisedMinutesAgo, AlertStatus expected)
         {
             using (new Polling.Input("WINDOWSHOST_MACHINE", Services))
-            using (var monitor = Polling.Start("ServiceMonitor", "ServiceName=Spooler", "AlertStatus=Stopped", "RespondOnThresholdOnly=true", "TakeAction=true", "AutoResolveMinutes=5"))
+            using (var monitor = Start("ServiceMonitor", "ServiceName=Spooler", "AlertStatus=Stopped", "RespondOnThresholdOnly=true", "TakeAction=true", "AutoResolveMinutes=5"))
             {
                 // The alert the monitor raised that long ago: auto-resolve counts from its AutoResolveCheckTime, its raise time.
                 var alert = new ServiceStatusMonitorAlert(0, DateTime.UtcNow.AddMinutes(-raisedMinutesAgo), MonitorSchedule.Repeating, 0f, 0, false, false, 5, "Spooler", ServiceControllerStatus.Stopped);
@@ -78,7 +79,7 @@ namespace WindowsAgent.Tests
         {
             // Enabled also asks for the Windows Firewall COM object, which cannot be made here; the monitor goes on without it.
             using (new Polling.Input("WINDOWSHOST_MACHINE", SecurityCenter(0x61000, 0x60000)))
-            using (var monitor = Polling.Start("SecurityCenterMonitor", "Enabled=true", "FailSampleCount=1"))
+            using (var monitor = Start("SecurityCenterMonitor", "Enabled=true", "FailSampleCount=1"))
             {
                 monitor.Execute();
                 Assert.Equal(0, monitor.AlertCount);
@@ -93,13 +94,13 @@ namespace WindowsAgent.Tests
         public void SecurityCenterMonitorCountsAnOutOfDateAntivirusAndResolvesAnOldAlertWhenAllIsWell()
         {
             using (var machine = new Polling.Input("WINDOWSHOST_MACHINE", SecurityCenter(0x61010, 0x61000)))
-            using (var monitor = Polling.Start("SecurityCenterMonitor", "Enabled=true", "AutoResolveMinutes=5"))
+            using (var monitor = Start("SecurityCenterMonitor", "Enabled=true", "AutoResolveMinutes=5"))
             {
                 monitor.Execute();
                 Assert.Equal(SecurityCenterStatus.On_NotUpToDate, ((SecurityCenterMonitorAlert)monitor.AlertsQueue.Single()).Status);
 
                 File.WriteAllText(machine.Path, SecurityCenter(0x61000, 0x61000));
-                using (var healthy = Polling.Start("SecurityCenterMonitor", "Enabled=true", "AutoResolveMinutes=5"))
+                using (var healthy = Start("SecurityCenterMonitor", "Enabled=true", "AutoResolveMinutes=5"))
                 {
                     var old = new SecurityCenterMonitorAlert(0, DateTime.UtcNow.AddMinutes(-10), MonitorSchedule.Manual, 0f, 0, false, false, 5, "Contoso AV", SecurityCenterStatus.On_NotUpToDate);
                     healthy.AlertsQueue.Add(old);
@@ -113,7 +114,7 @@ namespace WindowsAgent.Tests
         public void ESXiCustomMonitorRaisesOneAlertPerAbnormalSensorOfItsType()
         {
             using (var hosts = new Polling.Input("ESXI_HOSTS_FILE", "[esx-01]\ndisk: Disk 0 = Normal\ndisk: Disk 1 = Warning\nfan: Fan 1 = Critical\n"))
-            using (var monitor = Polling.Start("ESXiCustomMonitor", "MonitorType=CustomEsxiDiskHealth", "DeviceUID=esx-01"))
+            using (var monitor = Start("ESXiCustomMonitor", "MonitorType=CustomEsxiDiskHealth", "DeviceUID=esx-01"))
             {
                 monitor.Execute();
                 Assert.Equal("Disk 1", monitor.AlertsQueue.Single().Diagnostics);
@@ -128,9 +129,9 @@ namespace WindowsAgent.Tests
         {
             using (new Polling.Input("ESXI_HOSTS_FILE", "[esx-01]\ndisk: Disk 0 = Warning\n"))
             {
-                using (var monitor = Polling.Start("ESXiCustomMonitor", "MonitorType=7", "DeviceUID=esx-01"))
+                using (var monitor = Start("ESXiCustomMonitor", "MonitorType=7", "DeviceUID=esx-01"))
                     Assert.Throws<ArgumentException>(() => monitor.Execute());
-                using (var monitor = Polling.Start("ESXiCustomMonitor", "MonitorType=CustomEsxiDiskHealth", "DeviceUID=esx-02"))
+                using (var monitor = Start("ESXiCustomMonitor", "MonitorType=CustomEsxiDiskHealth", "DeviceUID=esx-02"))
                     Assert.Throws<ArgumentException>(() => monitor.Execute());
             }
         }
@@ -149,7 +150,7 @@ namespace WindowsAgent.Tests
         public void SnmpPrinterMonitorAlertsBelowThresholdAndResolvesAfterARefill()
         {
             _printer.Write("marker 1 200 30", "marker 2 100 80");
-            using (var monitor = Polling.Start("SnmpPrinterMonitor", "IpAddress=127.0.0.1", "MacAddress=" + PrinterFixture.Mac, "ThreshHold=20"))
+            using (var monitor = Start("SnmpPrinterMonitor", "IpAddress=127.0.0.1", "MacAddress=" + PrinterFixture.Mac, "ThreshHold=20"))
             {
                 monitor.Execute();
                 var alert = (SnmpPrinterMonitorAlert)monitor.AlertsQueue.Single();
@@ -167,7 +168,7 @@ namespace WindowsAgent.Tests
         {
             _printer.Write("marker 1 200 30");
             Assert.Equal(PrinterFixture.Mac, new NBNS().SendNBNSPacket("127.0.0.1").MacAddress);
-            using (var monitor = Polling.Start("SnmpPrinterMonitor", "IpAddress=127.0.0.1", "MacAddress=00:1A:2B:3C:4D:5F", "ThreshHold=20"))
+            using (var monitor = Start("SnmpPrinterMonitor", "IpAddress=127.0.0.1", "MacAddress=00:1A:2B:3C:4D:5F", "ThreshHold=20"))
             {
                 monitor.Execute();
                 Assert.Equal(0, monitor.AlertCount);

@@ -1,31 +1,17 @@
-// Setup for the polling monitor tests: monitors made by the example host, stand-in input files named by environment
-// variables, and the printer stand-in process on free loopback ports.
+// Setup for the polling monitor tests: stand-in input files named by environment variables, and the printer stand-in
+// process on free loopback ports.
 using System;
-using System.Collections;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using AlveNix.Cag.Core.Agent;
-using Example;
 
 namespace WindowsAgent.Tests
 {
     internal static class Polling
     {
-        /// <summary>The monitor from its /Core/Monitors node, its data set from Name=Value pairs, initialized.</summary>
-        internal static Monitor Start(string name, params string[] data)
-        {
-            Host.Start();
-            var monitor = Host.CreateMonitor(name);
-            foreach (var pair in data.Select(d => d.Split(new[] { '=' }, 2)))
-                Host.Set(monitor.MonitorData, pair[0], pair[1]);
-            monitor.Initialize(new Hashtable { { "RetryCount", 0 } });
-            return monitor;
-        }
-
         /// <summary>A temporary file named by an environment variable; both go on Dispose.</summary>
         internal sealed class Input : IDisposable
         {
@@ -49,8 +35,8 @@ namespace WindowsAgent.Tests
     }
 
     /// <summary>
-    /// The printer stand-in (stubs/Printer) on free loopback ports. The core's SNMP and NBNS clients read CAG_SNMP_PORT
-    /// and CAG_NBNS_PORT once per process, so these are set here, before any of them runs.
+    /// The printer stand-in (stubs/Printer) on free loopback ports, named in CAG_SNMP_PORT and CAG_NBNS_PORT, which the
+    /// core's SNMP and NBNS clients read on every request.
     /// </summary>
     public sealed class PrinterFixture : IDisposable
     {

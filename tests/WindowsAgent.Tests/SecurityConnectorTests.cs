@@ -62,14 +62,6 @@ namespace WindowsAgent.Tests
                 k.SetValue(name, value);
         }
 
-        protected static bool Until(Func<bool> condition)
-        {
-            var watch = Stopwatch.StartNew();
-            while (!condition() && watch.Elapsed < TimeSpan.FromSeconds(10))
-                Thread.Sleep(100);
-            return condition();
-        }
-
         /// <summary>Deletes the key, then its parents while they are left empty.</summary>
         private static void Delete(string key)
         {
@@ -249,7 +241,7 @@ namespace WindowsAgent.Tests
 
                 Event(EventLogEntryType.Warning, "Event type: Object quarantined", @"Result\Name: Agent", "Object: /home/u/a.exe");
                 Event(EventLogEntryType.Warning, "Event type: Object disinfected", "Object: /home/u/eicar.com");
-                Assert.True(Until(() => paths(StoredItemContainer.Current).Length == 0));
+                Assert.True(StandInMachine.WaitFor(() => paths(StoredItemContainer.Current).Length == 0, 10));
                 Assert.Equal("Agent", connector.GetStoredItems(StoredItemContainer.Quarantine, 0, 10).Single().Name);
                 Assert.Empty(connector.GetStoredItems(StoredItemContainer.None, 0, 10));
             }
@@ -322,7 +314,7 @@ namespace WindowsAgent.Tests
 
                 File.Copy("/bin/sleep", Path.Combine(Dir, "WRSA"));
                 Start(Path.Combine(Dir, "WRSA"), "30");
-                Assert.True(Until(() => connector.GetAppStatus().State == AppState.Active));
+                Assert.True(StandInMachine.WaitFor(() => connector.GetAppStatus().State == AppState.Active, 10));
                 Set(Wr.RegistryStatusKey, "IsExpired", 1);
                 Assert.Equal(DateTime.MinValue, connector.GetAppStatus().License.ExpirationDate);
             }
@@ -413,9 +405,9 @@ namespace WindowsAgent.Tests
                 Thread.Sleep(2500);
                 Assert.Equal(0, events);
                 Set(Wr.RegistryStatusKey, "ActiveThreats", 2);
-                Assert.True(Until(() => events == 1));
+                Assert.True(StandInMachine.WaitFor(() => events == 1, 10));
                 Set(Wr.RegistryStatusKey, "Infected", 1);
-                Assert.True(Until(() => events == 2));
+                Assert.True(StandInMachine.WaitFor(() => events == 2, 10));
             }
         }
     }

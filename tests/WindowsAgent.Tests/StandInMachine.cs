@@ -64,6 +64,7 @@ namespace WindowsAgent.Tests
         /// <summary>The monitor made by the host from its node, its MonitorData set from "Name=Value" pairs, initialized.</summary>
         public static Monitor Start(string name, params string[] settings)
         {
+            Host.Start();
             var monitor = Host.CreateMonitor(name);
             foreach (var pair in settings.Select(s => s.Split(new[] { '=' }, 2)))
                 Host.Set(monitor.MonitorData, pair[0], pair[1]);

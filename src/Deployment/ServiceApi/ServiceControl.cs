@@ -5,9 +5,6 @@ namespace WindowsAgent.Deployment.ServiceApi
 {
     public enum ServiceControl
     {
-        Stop = 1,
-        Pause = 2,
-        Continue = 3,
-        Interrogate = 4
+        Stop = 1
     }
 }

@@ -2,7 +2,6 @@
 // (SnmpPrinterMonitor asks it for MAC addresses), the ARP table source and the base class of
 // the platform network service.
 using System.Collections.Generic;
-using System.Linq;
 using System.Net;
 using AlveNix.Cag.Core.Util.Net;
 using Mono.Addins;
@@ -25,21 +24,14 @@ namespace AlveNix.Cag.Core.Agent.Networking
 
     public abstract class NetworkBase : INetwork
     {
-        private readonly IArpTable _arpTable;
-
         protected NetworkBase(IArpTable arpTable)
         {
-            _arpTable = arpTable;
         }
 
         public abstract NetworkResource Scan(string userName, string password, NetworkResourceFoundEvent callback);
 
         public abstract IEnumerable<NetworkResource> GetNetworkResources();
 
-        /// <summary>The MAC the ARP table holds for the address, or null.</summary>
-        public virtual string GetMacAddress(IPAddress ipAddress)
-        {
-            return _arpTable.GetEntries().Where(e => e.Address.Equals(ipAddress)).Select(e => e.MacAddress).FirstOrDefault();
-        }
+        public abstract string GetMacAddress(IPAddress ipAddress);
     }
 }

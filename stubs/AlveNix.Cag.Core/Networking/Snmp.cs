@@ -24,7 +24,7 @@ namespace AlveNix.Cag.Core.Util.Net
         public SnmpType PacketType { get; set; }
         public string Community { get; set; }
         public string ObjectID { get; set; }
-        /// <summary>int (INTEGER), string (OCTET STRING, dotted OID), IPAddress, uint (Counter, Gauge, TimeTicks); null for NULL.</summary>
+        /// <summary>int (INTEGER), string (OCTET STRING, dotted OID), uint (Counter, Gauge, TimeTicks); null for NULL.</summary>
         public object Value { get; set; }
         /// <summary>The error-status of a response (0 noError, 2 noSuchName, ...).</summary>
         public int Error { get; set; }
@@ -80,7 +80,6 @@ namespace AlveNix.Cag.Core.Util.Net
                 case 0x02: packet.Value = (int)Number(data, start, len, true); break;
                 case 0x04: packet.Value = Encoding.UTF8.GetString(data, start, len); break;
                 case 0x06: packet.Value = Oid(data, start, len); break;
-                case 0x40: packet.Value = new IPAddress(data.Skip(start).Take(len).ToArray()); break;
                 case 0x41:
                 case 0x42:
                 case 0x43: packet.Value = (uint)Number(data, start, len, false); break;
