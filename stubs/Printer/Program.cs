@@ -102,9 +102,10 @@ namespace Printer
             var mib = new Dictionary<string, int>();
             foreach (var f in State().Where(f => f[0] == "marker" && f.Length == 4))
             {
-                mib["1.3.6.1.2.1.43.11.1.1.2.1." + f[1]] = int.Parse(f[1], CultureInfo.InvariantCulture);
-                mib["1.3.6.1.2.1.43.11.1.1.8.1." + f[1]] = int.Parse(f[2], CultureInfo.InvariantCulture);
-                mib["1.3.6.1.2.1.43.11.1.1.9.1." + f[1]] = int.Parse(f[3], CultureInfo.InvariantCulture);
+                var index = uint.Parse(f[1], CultureInfo.InvariantCulture);
+                mib["1.3.6.1.2.1.43.11.1.1.2.1." + index] = (int)index;
+                mib["1.3.6.1.2.1.43.11.1.1.8.1." + index] = int.Parse(f[2], CultureInfo.InvariantCulture);
+                mib["1.3.6.1.2.1.43.11.1.1.9.1." + index] = int.Parse(f[3], CultureInfo.InvariantCulture);
             }
 
             int found;
