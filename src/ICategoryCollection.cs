@@ -1,7 +1,8 @@
 /*
  * Declares a read-only COM collection of ICategory items, read by index or with foreach.
  * GetEnumerator is redeclared with new so that foreach on this interface uses the COM enumerator,
- * which the EnumeratorViewOfEnumVariant marshaler adapts from IEnumVARIANT to IEnumerator.
+ * asked for by its new-enum dispatch id (-4), and the EnumeratorToEnumVariantMarshaler adapts it from IEnumVARIANT
+ * to IEnumerator.
  */
 using System.Runtime.InteropServices;
 using System;
@@ -45,7 +46,8 @@ namespace WindowsAgent
         /// <summary>
 		/// Returns an object that can iterate through all the update categories in the collection. 
 		/// </summary>
-		[return: MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "CustomMarshalers.EnumeratorViewOfEnumVariant")]
+		[DispId(-4)]
+		[return: MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "System.Runtime.InteropServices.CustomMarshalers.EnumeratorToEnumVariantMarshaler, CustomMarshalers, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a")]
 		new IEnumerator GetEnumerator();
 	}
 }

@@ -13,24 +13,26 @@ namespace WindowsAgent
     {
         public NICInfo Filter()
         {
-            var searcher = new ManagementObjectSearcher("root\\cimv2", "select * from Win32_NetworkAdapter");
-
-            var effective = searcher.Get()
-                .OfType<ManagementObject>()
-                .Where(x => !string.IsNullOrEmpty(x.GetPropertyValue("MACAddress") as string))
-                .Where(x => x.GetPropertyValue("PNPDeviceID").ToString().StartsWith("PCI", StringComparison.Ordinal))
-                .Select(x => new NICInfo
-                    {
-                        Name = x.GetPropertyValue("ProductName").ToString(),
-                        MacAddress = PhysicalAddress.Parse(x.GetPropertyValue("MACAddress").ToString().Replace(":", string.Empty)).GetAddressBytes(),
-                        PnpDeviceId = x.GetPropertyValue("PNPDeviceID").ToString()
-                    })
-                .Where(_ => DeviceIdConst.KnownNonUniqueMac.All(
-                    mac => !mac.SequenceEqual(_.MacAddress)
-                ))
-                .FirstOrDefault();
-            
-            return effective;
+            using (var searcher = new ManagementObjectSearcher("root\\cimv2", "select * from Win32_NetworkAdapter"))
+            using (var adapters = searcher.Get())
+            {
+                var effective = adapters
+                    .OfType<ManagementObject>()
+                    .Where(x => !string.IsNullOrEmpty(x.GetPropertyValue("MACAddress") as string))
+                    .Where(x => x.GetPropertyValue("PNPDeviceID").ToString().StartsWith("PCI", StringComparison.Ordinal))
+                    .Select(x => new NICInfo
+                        {
+                            Name = x.GetPropertyValue("ProductName").ToString(),
+                            MacAddress = PhysicalAddress.Parse(x.GetPropertyValue("MACAddress").ToString().Replace(":", string.Empty)).GetAddressBytes(),
+                            PnpDeviceId = x.GetPropertyValue("PNPDeviceID").ToString()
+                        })
+                    .Where(_ => DeviceIdConst.KnownNonUniqueMac.All(
+                        mac => !mac.SequenceEqual(_.MacAddress)
+                    ))
+                    .FirstOrDefault();
+                
+                return effective;
+            }
         }
     }
 }

@@ -58,7 +58,6 @@ namespace WindowsAgent
                             {
                                 processById.Kill();
                             }
-                            break;
                         }
                     }
                 }
@@ -136,9 +135,17 @@ namespace WindowsAgent
                 IntPtr token;
                 if (NativeMethods.OpenProcessToken(pToken, TokenAccessLevels.Query, out token))
                 {
-                    var wi = new WindowsIdentity(token);
-                    NativeMethods.CloseHandle(token);
-                    return wi.Name;
+                    try
+                    {
+                        using (var wi = new WindowsIdentity(token))
+                        {
+                            return wi.Name;
+                        }
+                    }
+                    finally
+                    {
+                        NativeMethods.CloseHandle(token);
+                    }
                 }
             }
             catch (Exception)
@@ -164,13 +171,16 @@ namespace WindowsAgent
         public uint GetParentProcessId(int processId)
         {
             string query = string.Format(CultureInfo.InvariantCulture, "SELECT ParentProcessId FROM Win32_Process WHERE ProcessId = {0}", processId);
-            var searcher = new ManagementObjectSearcher(@"root\CIMV2", query);
-            ManagementObjectCollection.ManagementObjectEnumerator enumerator = searcher.Get().GetEnumerator();
-            if (!enumerator.MoveNext())
+            using (var searcher = new ManagementObjectSearcher(@"root\CIMV2", query))
+            using (ManagementObjectCollection processes = searcher.Get())
+            using (ManagementObjectCollection.ManagementObjectEnumerator enumerator = processes.GetEnumerator())
             {
-                throw new Exception(string.Format(CultureInfo.InvariantCulture, "Process with Id:{0} not found.", processId));
+                if (!enumerator.MoveNext())
+                {
+                    throw new Exception(string.Format(CultureInfo.InvariantCulture, "Process with Id:{0} not found.", processId));
+                }
+                return (uint)enumerator.Current["ParentProcessId"];
             }
-            return (uint)enumerator.Current["ParentProcessId"];
         }
     }
 }

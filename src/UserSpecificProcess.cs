@@ -197,6 +197,10 @@ namespace WindowsAgent
                     throw new Win32Exception(Marshal.GetLastWin32Error());
                 }
 
+                // The child has its own copies of the write ends; while the parent holds these, reads never reach the end.
+                childOutputHandle.Close();
+                childErrorHandle.Close();
+
                 // encoding for both process outout
                 Encoding enc = Encoding.GetEncoding(NativeMethods.GetConsoleOutputCP());
 
@@ -236,11 +240,12 @@ namespace WindowsAgent
                         BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.InvokeMethod, null, this,
                         new Object[] {processInformation.dwProcessId});
 
-                // close tokens
+                // close tokens, and the process handle from creation (the one set above was opened for this object)
                 if (childToken != null)
                 {
                     childToken.Close();
                 }
+                NativeMethods.CloseHandle(processInformation.hProcess);
             
             }
             finally

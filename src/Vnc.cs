@@ -99,20 +99,22 @@ namespace WindowsAgent
         {
             // We don't have the powershell libraries on Win8 and this is not required for Win7, so we do it via the Registry
 
-            string subkeySoft;
+            const string subkeySoft = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System";
+            RegistryView view;
 
             if (Environment.Is64BitOperatingSystem == true)
             {
-                subkeySoft = @"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Policies\System"; //64-bit version
+                view = RegistryView.Registry64; //64-bit version, the one the system reads, also from a 32-bit process
             }
             else
             {
-                subkeySoft = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System"; //32-bit version
+                view = RegistryView.Registry32; //32-bit version
             }
 
             try
             {
-                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(subkeySoft, true))
+                using (RegistryKey hive = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
+                using (RegistryKey key = hive.OpenSubKey(subkeySoft, true))
                 {
                     key.SetValue("SoftwareSASGeneration", 3, RegistryValueKind.DWord);
                 }
@@ -311,7 +313,10 @@ namespace WindowsAgent
                     var processes = System.Diagnostics.Process.GetProcessesByName("winvnc");
                     foreach (var process in processes)
                     {
-                        process.Kill();
+                        using (process)
+                        {
+                            process.Kill();
+                        }
                     }
                 }
             }
@@ -319,11 +324,22 @@ namespace WindowsAgent
 
         public static bool Installed()
         {
-            foreach (var service in ServiceController.GetServices())
+            var services = ServiceController.GetServices();
+            try
             {
-                if (service.ServiceName == VncServiceName)
+                foreach (var service in services)
                 {
-                    return true;
+                    if (service.ServiceName == VncServiceName)
+                    {
+                        return true;
+                    }
+                }
+            }
+            finally
+            {
+                foreach (var service in services)
+                {
+                    service.Dispose();
                 }
             }
 

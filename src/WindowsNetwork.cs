@@ -62,7 +62,7 @@ namespace WindowsAgent
             var results = new List<string>(entriesRead);
             if (resultCode == (int)NERR.NO_ERROR)
             {
-                for (var i = 0; i < totalEntries; i++)
+                for (var i = 0; i < entriesRead; i++)
                 {
                     var pBufOffset = new IntPtr(pBuf.ToInt64() + i * nativetInfoSize);
                     var v = (SERVER_INFO_100)Marshal.PtrToStructure(pBufOffset, typeof(SERVER_INFO_100));
@@ -289,6 +289,7 @@ namespace WindowsAgent
 
             Logger.Information(string.Format("NET WNetOpenEnum OK, Scope:{0}, Type:{1}, Usage:{2}", scope, type, usage));
             var count = -1;
+            var cancelled = false;
             var resultBufferSize = 16384;
             var resultPtr = Marshal.AllocHGlobal(resultBufferSize);
             do
@@ -316,6 +317,7 @@ namespace WindowsAgent
                         {
                             if (callback != null && !callback(null, false))
                             {
+                                cancelled = true;
                                 break;
                             }
                             EnumerateResources(networkNode, resource, scope, type, usage, callback);
@@ -325,6 +327,7 @@ namespace WindowsAgent
                             resource.RemoteName = string.Format(@"{0}\\{1}", networkResource.RemoteName, resource.RemoteName);
                             if (!callback(resource, false))
                             {
+                                cancelled = true;
                                 break;
                             }
                         }
@@ -336,7 +339,7 @@ namespace WindowsAgent
                     break;
                 }
             }
-            while (result != (int)NERR.ERROR_NO_MORE_ITEMS);
+            while (result != (int)NERR.ERROR_NO_MORE_ITEMS && !cancelled);
 
             Marshal.FreeHGlobal(resultPtr);
             WNetCloseEnum(enumHandle);
@@ -518,7 +521,11 @@ namespace WindowsAgent
                     var device = CreateNetworkDevice(ip, snmpRetryCount);
                     device.NetworkAddress = nnet != null ? nnet.ToString() : string.Empty;
                     device.SubnetMask = snet != null ? snet.ToString() : string.Empty;
-                    device.OSType = osType.ContainsKey(ip) ? osType[ip] : string.Empty;
+                    lock (osType)
+                    {
+                        // Ping threads still running add to it under this lock.
+                        device.OSType = osType.ContainsKey(ip) ? osType[ip] : string.Empty;
+                    }
 
                     if (ndInfo.Count >= returnLimit)
                         continue;

@@ -22,11 +22,14 @@ namespace WindowsAgent
             var escapedName = (serviceName ?? string.Empty).Replace("\\", "\\\\").Replace("\"", "\\\"");
             using (var searcher = new ManagementObjectSearcher($"select * from Win32_Service where Name=\"{escapedName}\""))
             {
-                var enumerator = searcher.Get().GetEnumerator();
-                if (enumerator.MoveNext())
+                using (var services = searcher.Get())
+                using (var enumerator = services.GetEnumerator())
                 {
-                    _manage = enumerator.Current;
-                    return;
+                    if (enumerator.MoveNext())
+                    {
+                        _manage = enumerator.Current;
+                        return;
+                    }
                 }
                 throw new ApplicationException(string.Format(CultureInfo.InvariantCulture, @"WmiServiceProcess no service with name - {0}", serviceName));
             }

@@ -27,9 +27,15 @@ namespace WindowsAgent.Networking
             var entries = new List<ArpEntry>();
             var bytesNeeded = 0;
                         
-            // A call without a buffer only reports the required size in bytesNeeded; any outcome
-            // other than insufficient-buffer is thrown as a Win32Exception.
+            // A call without a buffer only reports the required size in bytesNeeded; an empty cache
+            // reports no data and gives an empty list, and any other outcome than insufficient-buffer
+            // is thrown as a Win32Exception.
             var result = Network.GetIpNetTable(IntPtr.Zero, ref bytesNeeded, false);
+
+            if (result == NativeConstants.Network.ERROR_NO_DATA)
+            {
+                return entries;
+            }
 
             if (result != NativeConstants.Network.ERROR_INSUFFICIENT_BUFFER)
             {

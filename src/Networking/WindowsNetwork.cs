@@ -130,6 +130,7 @@ namespace WindowsAgent.Networking
             Logger.Info(CultureInfo.InvariantCulture, "NET WNetOpenEnum OK, Scope:{0}, Type:{1}, Usage:{2}", scope, type, usage);
 
             int entries;
+            var cancelled = false;
             var bufferSize = 16384;
             var buffer = Marshal.AllocHGlobal(bufferSize);
 
@@ -149,7 +150,7 @@ namespace WindowsAgent.Networking
                     // Entries are fixed-size structures placed one after another from the buffer
                     // start, so the pointer advances by the structure size; PtrToStructure copies
                     // their strings before the next call reuses the buffer.
-                    var ptr = buffer.ToInt32();
+                    var ptr = buffer.ToInt64();
 
                     for (var i = 0; i < entries; i++)
                     {
@@ -170,9 +171,10 @@ namespace WindowsAgent.Networking
                             if (callback != null)
                             {
                                 // The callback gets null before each descent so the caller can
-                                // cancel; false ends processing of the current batch.
+                                // cancel; false ends the enumeration of this level.
                                 if (!callback(null, Cancel: false))
                                 {
+                                    cancelled = true;
                                     break;
                                 }
                             }
@@ -191,6 +193,7 @@ namespace WindowsAgent.Networking
 
                                 if (!callback(childNetworkResource, Cancel: false))
                                 {
+                                    cancelled = true;
                                     break;
                                 }
                             }
@@ -204,7 +207,7 @@ namespace WindowsAgent.Networking
                     break;
                 }
 
-            } while (result != NativeConstants.Network.ERROR_NO_MORE_ITEMS);
+            } while (result != NativeConstants.Network.ERROR_NO_MORE_ITEMS && !cancelled);
 
             Marshal.FreeHGlobal(buffer);
 
@@ -256,7 +259,7 @@ namespace WindowsAgent.Networking
 
             if (resultCode == NativeConstants.Errors.ERROR_SUCCESS)
             {
-                for (var index = 0; index < totalEntries; index++)
+                for (var index = 0; index < entriesRead; index++)
                 {
                     // Records are contiguous, so record n starts at buffer + n * infoSize; the
                     // name is copied into a managed string here.

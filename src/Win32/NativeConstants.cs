@@ -16,6 +16,7 @@ namespace WindowsAgent.Win32
         {
             public const int ERROR_SUCCESS = 0;
             public const int ERROR_INSUFFICIENT_BUFFER = 122;
+            public const int ERROR_NO_DATA = 232;
             public const int ERROR_NO_MORE_ITEMS = 259;
             public const int MACAddressLengthInBytes = 6;
         }

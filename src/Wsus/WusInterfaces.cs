@@ -113,6 +113,7 @@ namespace WindowsAgent.Wsus
     {
         int Count { get; }
         ICategory this[int index] { get; }
+        [DispId(-4)]
         new IEnumerator GetEnumerator();
     }
     
@@ -168,6 +169,7 @@ namespace WindowsAgent.Wsus
     {
         int Count { get; }
         string this[int index] { get; }
+        [DispId(-4)]
         new IEnumerator GetEnumerator();
         void Add(string str);
         void Clear();
@@ -257,6 +259,7 @@ namespace WindowsAgent.Wsus
     {
         int Count { get; }
         IUpdate this[int index] { get; }
+        [DispId(-4)]
         new IEnumerator GetEnumerator();
         long Add(IUpdate update);
     }
@@ -272,6 +275,7 @@ namespace WindowsAgent.Wsus
     {
         IUpdateDownloadContent this[[In] int index] { get; }
         int Count { [MethodImpl(MethodImplOptions.InternalCall)]get; }
+        [DispId(-4)]
         new IEnumerator GetEnumerator();
     }
 
@@ -296,6 +300,7 @@ namespace WindowsAgent.Wsus
     {
         int Count { get; }
         IUpdateHistoryEntry this[int index] { get; }
+        [DispId(-4)]
         new IEnumerator GetEnumerator();
     }
 
@@ -350,6 +355,7 @@ namespace WindowsAgent.Wsus
     {
         int Count { get; }
         IUpdateService this[int index] { get; }
+        [DispId(-4)]
         new IEnumerator GetEnumerator();
     }
 

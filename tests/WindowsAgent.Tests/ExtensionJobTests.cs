@@ -114,23 +114,27 @@ namespace WindowsAgent.Tests
         }
 
         [Fact]
-        public void KillChildrenKillsTheChildStartedAfterTheProcess()
+        public void KillChildrenKillsEveryChildStartedAfterTheProcess()
         {
             using (new StandInMachine(string.Empty))
-            using (var shell = Process.Start(new ProcessStartInfo("sh", "-c \"sleep 0.3; sleep 30; :\"") { UseShellExecute = false }))
+            using (var shell = Process.Start(new ProcessStartInfo("sh", "-c \"sleep 0.3; sleep 30 & sleep 30; wait\"") { UseShellExecute = false }))
             {
                 try
                 {
-                    // The shell's child 'sleep 30' starts 0.3 s after the shell.
+                    // The shell's two children 'sleep 30' start 0.3 s after the shell.
                     Assert.True(SpinWait.SpinUntil(() =>
                     {
-                        try { return File.ReadAllText($"/proc/{File.ReadAllText($"/proc/{shell.Id}/task/{shell.Id}/children").Trim()}/cmdline") == "sleep\030\0"; }
+                        try
+                        {
+                            var children = File.ReadAllText($"/proc/{shell.Id}/task/{shell.Id}/children").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                            return children.Length == 2 && children.All(c => File.ReadAllText($"/proc/{c}/cmdline") == "sleep\030\0");
+                        }
                         catch (IOException) { return false; }
                     }, 5000));
 
                     Resolve<IProcess>().KillChildren(shell.Id);
 
-                    // The shell goes on once its child is killed, and ends.
+                    // The shell goes on once both its children are killed, and ends.
                     Assert.True(shell.WaitForExit(5000));
                 }
                 finally
@@ -156,7 +160,8 @@ namespace WindowsAgent.Tests
         [Fact]
         public void VncSetupOnAListeningPortSetsSoftwareSasGeneration()
         {
-            var key = (Environment.Is64BitOperatingSystem ? @"SOFTWARE\Wow6432Node" : "SOFTWARE") + @"\Microsoft\Windows\CurrentVersion\Policies\System";
+            // The 64-bit branch on a 64-bit system, not the Wow6432Node copy the system does not read.
+            const string key = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System";
             var parts = key.Split('\\');
             // The key Windows has; here the shallowest missing part is made and removed afterwards.
             var made = Enumerable.Range(1, parts.Length).Select(n => string.Join("\\", parts.Take(n)))

@@ -1,5 +1,7 @@
+using System;
 using System.Linq;
 using System.Net;
+using System.Threading.Tasks;
 using WindowsAgent.Deployment.Net;
 using Xunit;
 
@@ -44,6 +46,11 @@ namespace WindowsAgent.Tests
             Assert.Equal(byPrefix.GetAddresses(), byMask.GetAddresses());
             Assert.Equal("172.16.5.128", byMask.GetAddresses().First().ToString());
             Assert.Equal(64, byMask.GetAddresses().Count);
+
+            // The subnet at the top of the address space ends at 255.255.255.255 instead of wrapping round to 0.0.0.0.
+            var top = Task.Run(() => new IPSegmentSubnet(IPAddress.Parse("255.255.255.254"), 31).GetAddresses());
+            Assert.True(top.Wait(TimeSpan.FromSeconds(10)));
+            Assert.Equal(new[] { "255.255.255.254", "255.255.255.255" }, top.Result.Select(a => a.ToString()));
         }
     }
 }

@@ -29,9 +29,10 @@ namespace WindowsAgent.Deployment.Net
 
             var result = new List<IPAddress>();
 
-            for (var i = from; i <= to; i++)
+            // A wider counter, so that a range ending at 255.255.255.255 does not wrap to 0 and loop forever.
+            for (var i = (ulong)from; i <= to; i++)
             {
-                result.Add(FromUInt32(i));
+                result.Add(FromUInt32((uint)i));
             }
 
             return result;

@@ -54,7 +54,7 @@ namespace WindowsAgent.Deployment.ServiceApi
         [DllImport("advapi32.dll", EntryPoint = "OpenServiceA", CharSet = CharSet.Ansi)]
         private static extern IntPtr OpenService(IntPtr hSCManager, string lpServiceName, ServiceRights dwDesiredAccess);
 
-        [DllImport("advapi32.dll")]
+        [DllImport("advapi32.dll", SetLastError = true)]
         private static extern int ControlService(IntPtr hService, ServiceControl dwControl, ServiceStatus lpServiceStatus);
 
         [DllImport("advapi32.dll", SetLastError = true)]
@@ -114,7 +114,7 @@ namespace WindowsAgent.Deployment.ServiceApi
 
             if (currState == ServiceState.Stopping || currState == ServiceState.Stop) return; // Attempt to stop an already stopped service = none for me
 
-            if (currState == ServiceState.Starting || State == ServiceState.Run)
+            if (currState == ServiceState.Starting || currState == ServiceState.Run)
             {
                 ServiceStatus ss = new ServiceStatus();
                 // The call returns once the stop request is accepted and does not wait for the
