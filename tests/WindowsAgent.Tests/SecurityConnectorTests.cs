@@ -163,6 +163,8 @@ namespace WindowsAgent.Tests
             {
                 Assert.Equal("The password is empty string.", Assert.Throws<ConnectorException>(() => connector.ChangePassword("", null)).Message);
                 Assert.Equal("Password don't match the password from Kaspersky.", Assert.Throws<ConnectorException>(() => connector.ChangePassword("wrong", null)).Message);
+                // A refused password is not kept: commands still log on with the one that matched.
+                Assert.Equal(ConnectorReturnCode.Success, connector.DeleteLicense(new SecurityProductLicense { Key = "L1" }));
                 Assert.Equal(ConnectorReturnCode.Success, connector.ChangePassword("secret", null));
             }
         }
@@ -326,6 +328,8 @@ namespace WindowsAgent.Tests
             Set(Wr.RegistryStatusKey, "Infected", 1);
             Set(Wr.RegistryStatusKey, "SKU", "SA-Business");
             Set(Wr.RegistryStatusKey, "LastScan", 1765000000);
+            Set(Wr.RegistryStatusKey, "LastQuickScan", 1765000000);
+            Set(Wr.RegistryStatusKey, "LastQuickScanDuration", 95);
             Set(Wr.RegistryStatusKey, "LatestThreat", "/home/u/run.exe|W32.Worm");
             using (var connector = Connect())
             {
@@ -334,6 +338,9 @@ namespace WindowsAgent.Tests
                 Assert.Equal(0, stats.ActiveThreats);
                 Assert.Equal("SA-Business", stats.Values["SKU"].ToString());
                 Assert.Equal(new DateTime(2025, 12, 6, 5, 46, 40, DateTimeKind.Utc), ((DateTimeValue)stats.Values["LastScan"]).Value.ToUniversalTime());
+                // Each kind of scan: its time as a date, its duration as a number.
+                Assert.Equal(new DateTime(2025, 12, 6, 5, 46, 40, DateTimeKind.Utc), Assert.IsType<DateTimeValue>(stats.Values["LastQuickScan"]).Value.ToUniversalTime());
+                Assert.Equal(95, Assert.IsType<IntValue>(stats.Values["LastQuickScanDuration"]).Value);
                 Assert.Equal("/home/u/run.exe", stats.Values["LatestThreat"].ToString());
             }
         }

@@ -100,7 +100,6 @@ namespace WindowsAgent.EndpointSecurity.KasperskyLab
 
         public override ConnectorReturnCode ChangePassword(string password, string[] passwordArea)
         {
-            Pwd = password;
             if (string.IsNullOrEmpty(password))
             {
                 throw new ConnectorException("The password is empty string.");
@@ -116,6 +115,7 @@ namespace WindowsAgent.EndpointSecurity.KasperskyLab
             var result = TinyIoC.TinyIoCContainer.Current.Resolve<IProcessExecutor>().Execute(info);
             if (result.ExitCode == 3)
             {
+                Pwd = password;
                 return ConnectorReturnCode.Success;
             }
 
@@ -393,11 +393,14 @@ namespace WindowsAgent.EndpointSecurity.KasperskyLab
                 {
                     foreach (var p in Process.GetProcessesByName(process))
                     {
-                        // will not throw an ex if the process exits. Also this will populate other information as well.
-                        p.Refresh();
-                        if (!p.HasExited)
+                        using (p)
                         {
-                            return true;
+                            // will not throw an ex if the process exits. Also this will populate other information as well.
+                            p.Refresh();
+                            if (!p.HasExited)
+                            {
+                                return true;
+                            }
                         }
                     }
                 }

@@ -117,7 +117,11 @@ namespace WindowsAgent.EndpointSecurity.Webroot
                 }
             }
 
-            if (System.Diagnostics.Process.GetProcessesByName(wrsaAppName).Length != 0)
+            var wrsaProcesses = System.Diagnostics.Process.GetProcessesByName(wrsaAppName);
+            foreach (var process in wrsaProcesses)
+                process.Dispose();
+
+            if (wrsaProcesses.Length != 0)
             {
                 if (WebrootHelper.TryGetData("ProtectionEnabled", out intValue))
                 {
@@ -158,14 +162,14 @@ namespace WindowsAgent.EndpointSecurity.Webroot
                                 ["LastScanDuration"]        = WebrootHelper.GetIntValue("LastScanDuration"),
                                 ["LastScanCount"]           = WebrootHelper.GetIntValue("LastScanCount"),
                                 ["ScanCount"]               = WebrootHelper.GetIntValue("ScanCount"),
-                                ["LastQuickScan"]           = WebrootHelper.GetIntValue("LastQuickScan"),
-                                ["LastQuickScanDuration"]   = WebrootHelper.GetDateTimeValue("LastQuickScanDuration"),
-                                ["LastFullScan"]            = WebrootHelper.GetIntValue("LastFullScan"),
-                                ["LastFullScanDuration"]    = WebrootHelper.GetDateTimeValue("LastFullScanDuration"),
-                                ["LastCustomScan"]          = WebrootHelper.GetIntValue("LastCustomScan"),
-                                ["LastCustomScanDuration"]  = WebrootHelper.GetDateTimeValue("LastCustomScanDuration"),
-                                ["LastDeepScan"]            = WebrootHelper.GetIntValue("LastDeepScan"),
-                                ["LastDeepScanDuration"]    = WebrootHelper.GetDateTimeValue("LastDeepScanDuration"),
+                                ["LastQuickScan"]           = WebrootHelper.GetDateTimeValue("LastQuickScan"),
+                                ["LastQuickScanDuration"]   = WebrootHelper.GetIntValue("LastQuickScanDuration"),
+                                ["LastFullScan"]            = WebrootHelper.GetDateTimeValue("LastFullScan"),
+                                ["LastFullScanDuration"]    = WebrootHelper.GetIntValue("LastFullScanDuration"),
+                                ["LastCustomScan"]          = WebrootHelper.GetDateTimeValue("LastCustomScan"),
+                                ["LastCustomScanDuration"]  = WebrootHelper.GetIntValue("LastCustomScanDuration"),
+                                ["LastDeepScan"]            = WebrootHelper.GetDateTimeValue("LastDeepScan"),
+                                ["LastDeepScanDuration"]    = WebrootHelper.GetIntValue("LastDeepScanDuration"),
                                 ["NumOverrides"]            = WebrootHelper.GetIntValue("NumOverrides"),
                                 ["NumUnknowns"]             = WebrootHelper.GetIntValue("NumUnknowns"),
                                 ["NumProtected"]            = WebrootHelper.GetIntValue("NumProtected"),
@@ -239,7 +243,7 @@ namespace WindowsAgent.EndpointSecurity.Webroot
                         var arch = new[] { ".zip/", ".rar/" };
                         foreach (var ext in arch)
                         {
-                            if (item.RestorePath.Contains(ext))
+                            if (item.RestorePath.IndexOf(ext, System.StringComparison.OrdinalIgnoreCase) >= 0)
                             {
                                 var i = item.RestorePath.IndexOf(ext, System.StringComparison.OrdinalIgnoreCase);
 
@@ -475,7 +479,10 @@ namespace WindowsAgent.EndpointSecurity.Webroot
 
             if (installPath == null)
             {
-                var found = System.ServiceProcess.ServiceController.GetServices().FirstOrDefault(s => s.ServiceName == "WRSVC");
+                var services = System.ServiceProcess.ServiceController.GetServices();
+                var found = services.FirstOrDefault(s => s.ServiceName == "WRSVC");
+                foreach (var service in services)
+                    service.Dispose();
                 if (found != null)
                 {
                     string imagePath;
@@ -485,7 +492,7 @@ namespace WindowsAgent.EndpointSecurity.Webroot
                     {
                         try
                         {
-                            installPath = imagePath.Split('\"')[1]; // remove quotes
+                            installPath = imagePath.Contains("\"") ? imagePath.Split('\"')[1] : imagePath; // remove quotes
                         }
                         catch
                         {
