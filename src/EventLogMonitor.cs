@@ -49,6 +49,8 @@ namespace WindowsAgent
             catch (Exception e)
             {
                 Logger.Error(e, "EventLogMonitor - Could not create Normal watcher");
+                // A watcher that did not start is not kept, so the next Initialize tries again.
+                _watcher = null;
             }
         }
 
@@ -158,7 +160,8 @@ namespace WindowsAgent
         public override void Initialize(IDictionary settings)
         {
             CreateWatcher();
-            _watcher.EventArrived += WatcherFiredHandler;
+            if (_watcher != null)
+                _watcher.EventArrived += WatcherFiredHandler;
         }
 
         protected override void Dispose(bool disposing)

@@ -32,7 +32,7 @@ namespace WindowsAgent
 		public override void Initialize(System.Collections.IDictionary settings)
 		{
 			CreateWatcher("SOFTWARE\\AlveNix");
-			if (!registeredWithWatcher)
+			if (!registeredWithWatcher && _watcher != null)
 			{
 				_watcher.RegChanged += _watcher_EventArrived;
 				registeredWithWatcher = true;
@@ -106,6 +106,8 @@ namespace WindowsAgent
 				catch (Exception e)
 				{
 					Logger.Warning("RegistryMonitor - Failed to Start: {0}", e.Message);
+					// A watcher that did not start is not kept, so the next Initialize tries again.
+					_watcher = null;
 				}
 			}
 		}

@@ -204,6 +204,10 @@ namespace WindowsAgent
         {
             if (Disposed || Win32PInvoke.IsServerOS) return;
 
+            // Every check starts afresh, so a product no longer installed no longer counts.
+            foreach (var products in _productStatus.Values)
+                products.Clear();
+
             var connectionOptions = new ConnectionOptions { EnablePrivileges = true };    
             var securityCenterPathValue = Platform.OperatingSystem.Version.Major == 5 ? "root/SecurityCenter" : "root/SecurityCenter2";
 

@@ -248,8 +248,10 @@ namespace WindowsAgent
         {
             try
             {
-                var oService = new ManagementObject(new ManagementPath("Win32_Service.Name='" + _serviceController.ServiceName + "'"));
-                return oService["StartMode"].ToString();
+                using (var oService = new ManagementObject(new ManagementPath("Win32_Service.Name='" + _serviceController.ServiceName + "'")))
+                {
+                    return oService["StartMode"].ToString();
+                }
             }
             catch (Exception)
             {

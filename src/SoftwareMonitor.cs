@@ -99,54 +99,60 @@ namespace WindowsAgent
                 if (!string.IsNullOrEmpty(MonitorData.ProductName))
                 {
                     newSoftwareSnapshot.Values = newSoftwareSnapshot
-                        .Where(afv => afv.InstanceName.Matches(MonitorData.ProductName, RegexOptions.IgnoreCase))
+                        .Where(afv => !string.IsNullOrEmpty(afv.InstanceName) && afv.InstanceName.Matches(MonitorData.ProductName, RegexOptions.IgnoreCase))
                         .ToList();
                 }
 
                 if (MonitorData.Status.Contains(SoftwareStatus.Install))
                 {
-                    // see if anything new was added to the snapshot
-                    var installedProduct = newSoftwareSnapshot.FirstOrDefault(auditFieldValue =>
+                    // see if anything new was added to the snapshot; each product added since is reported
+                    var installedProducts = newSoftwareSnapshot.Where(auditFieldValue =>
                                                                                             _softwareSnapshot.FirstOrDefault(afv =>
-                                                                                                afv.InstanceName.Equals(auditFieldValue.InstanceName) &&
-                                                                                                    afv.Key.Equals(auditFieldValue.Key)) == null);
+                                                                                                string.Equals(afv.InstanceName, auditFieldValue.InstanceName) &&
+                                                                                                    afv.Key.Equals(auditFieldValue.Key)) == null).ToList();
 
-                    if (installedProduct != null && !AlertsQueue.Any(ma => ((SoftwareMonitorAlert)ma).ProductName.Equals(installedProduct.InstanceName) &&
-                                                                            ((SoftwareMonitorAlert)ma).Status == SoftwareStatus.Install))
+                    foreach (var installedProduct in installedProducts)
                     {
-                        var alert = new SoftwareMonitorAlert(MonitorData.InstanceID, DateTime.Now, MonitorSchedule.Stop, 0, MonitorData.Severity,
-                                                            MonitorData.Response != null && MonitorData.Response.CreatesTicket,
-                                                            MonitorData.Response != null && MonitorData.Response.SendsEmails,
-                                                            MonitorData.AutoResolveMinutes, installedProduct.InstanceName, installedProduct.Value,
-                                                            SoftwareStatus.Install) { Diagnostics = installedProduct.Value };
+                        if (!AlertsQueue.Any(ma => string.Equals(((SoftwareMonitorAlert)ma).ProductName, installedProduct.InstanceName) &&
+                                                                                ((SoftwareMonitorAlert)ma).Status == SoftwareStatus.Install))
+                        {
+                            var alert = new SoftwareMonitorAlert(MonitorData.InstanceID, DateTime.Now, MonitorSchedule.Stop, 0, MonitorData.Severity,
+                                                                MonitorData.Response != null && MonitorData.Response.CreatesTicket,
+                                                                MonitorData.Response != null && MonitorData.Response.SendsEmails,
+                                                                MonitorData.AutoResolveMinutes, installedProduct.InstanceName, installedProduct.Value,
+                                                                SoftwareStatus.Install) { Diagnostics = installedProduct.Value };
 
-                        AlertsQueue.Add(alert);
+                            AlertsQueue.Add(alert);
 
-                        Logger.Info("{0}", alert);
+                            Logger.Info("{0}", alert);
+                        }
                     }
                 }
 
                 if (MonitorData.Status.Contains(SoftwareStatus.Remove))
                 {
-                    // see if anything was removed from the snapshot
-                    var removedValue = _softwareSnapshot.FirstOrDefault(
+                    // see if anything was removed from the snapshot; each product removed since is reported
+                    var removedValues = _softwareSnapshot.Where(
                         auditFieldValue =>
                         newSoftwareSnapshot.FirstOrDefault(
-                            afv => afv.InstanceName.Equals(auditFieldValue.InstanceName) && afv.Key.Equals(auditFieldValue.Key)) ==
-                                    null);
+                            afv => string.Equals(afv.InstanceName, auditFieldValue.InstanceName) && afv.Key.Equals(auditFieldValue.Key)) ==
+                                    null).ToList();
 
-                    if (removedValue != null && !AlertsQueue.Any(ma => ((SoftwareMonitorAlert)ma).ProductName.Equals(removedValue.InstanceName) &&
-                                                                            ((SoftwareMonitorAlert)ma).Status == SoftwareStatus.Remove))
+                    foreach (var removedValue in removedValues)
                     {
-                        var alert = new SoftwareMonitorAlert(MonitorData.InstanceID, DateTime.Now, MonitorSchedule.Stop, 0, MonitorData.Severity,
-                                                            MonitorData.Response != null && MonitorData.Response.CreatesTicket,
-                                                            MonitorData.Response != null && MonitorData.Response.SendsEmails,
-                                                            MonitorData.AutoResolveMinutes, removedValue.InstanceName, removedValue.Value,
-                                                            SoftwareStatus.Remove);
+                        if (!AlertsQueue.Any(ma => string.Equals(((SoftwareMonitorAlert)ma).ProductName, removedValue.InstanceName) &&
+                                                                                ((SoftwareMonitorAlert)ma).Status == SoftwareStatus.Remove))
+                        {
+                            var alert = new SoftwareMonitorAlert(MonitorData.InstanceID, DateTime.Now, MonitorSchedule.Stop, 0, MonitorData.Severity,
+                                                                MonitorData.Response != null && MonitorData.Response.CreatesTicket,
+                                                                MonitorData.Response != null && MonitorData.Response.SendsEmails,
+                                                                MonitorData.AutoResolveMinutes, removedValue.InstanceName, removedValue.Value,
+                                                                SoftwareStatus.Remove);
 
-                        alert.Diagnostics = removedValue.Value;
-                        AlertsQueue.Add(alert);
-                        Logger.Info("{0}", alert);
+                            alert.Diagnostics = removedValue.Value;
+                            AlertsQueue.Add(alert);
+                            Logger.Info("{0}", alert);
+                        }
                     }
                 }
 

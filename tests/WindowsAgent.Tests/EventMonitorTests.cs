@@ -104,6 +104,9 @@ namespace WindowsAgent.Tests
                     monitor.WatcherEventArrived(null, EventArgs.Empty);
                     machine.Write(null, "Editor/{E}/2.0", "Game/{G}/1.0");
                     monitor.WatcherEventArrived(null, EventArgs.Empty);
+                    // An entry without a name is not watched.
+                    System.IO.File.WriteAllText(machine.MachineFile, System.IO.File.ReadAllText(machine.MachineFile).Replace("<property name=\"Name\" value=\"Game\" />", ""));
+                    monitor.WatcherEventArrived(null, EventArgs.Empty);
 
                     Assert.Equal(new[] { "Remove Viewer 3.1 ", "Change Editor 2.0 1.0", "Install Viewer 3.1 " },
                         monitor.AlertsQueue.Cast<SoftwareMonitorAlert>().Select(a => a.Status + " " + a.ProductName + " " + a.ProductVersion + " " + a.PrevProductVersion));

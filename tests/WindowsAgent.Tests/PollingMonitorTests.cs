@@ -65,12 +65,12 @@ namespace WindowsAgent.Tests
             }
         }
 
-        // productState: 0x1000 on, low byte 0 up to date.
-        private static string SecurityCenter(int antivirus, int firewall)
+        // productState: 0x1000 on, low byte 0 up to date; no antivirus product without a state.
+        private static string SecurityCenter(int? antivirus, int firewall)
         {
             Func<string, string, int, string> product = (type, name, state) => "<instance namespace='root\\SecurityCenter2' class='" + type + "'>" +
                 "<property name='displayName' value='" + name + "' /><property name='productState' value='" + state + "' type='uint32' /></instance>";
-            return "<machine>" + product("AntiVirusProduct", "Contoso AV", antivirus) + product("AntiSpywareProduct", "Contoso AV", 0x61000) +
+            return "<machine>" + (antivirus == null ? "" : product("AntiVirusProduct", "Contoso AV", antivirus.Value)) + product("AntiSpywareProduct", "Contoso AV", 0x61000) +
                 product("FirewallProduct", "Contoso Firewall", firewall) + "</machine>";
         }
 
@@ -107,6 +107,13 @@ namespace WindowsAgent.Tests
                     healthy.Execute();
                     Assert.Equal(AlertStatus.Resolved, old.AlertStatus);
                 }
+
+                // Once uninstalled, the out-of-date antivirus the first monitor saw no longer counts.
+                File.WriteAllText(machine.Path, SecurityCenter(null, 0x61000));
+                var raised = (SecurityCenterMonitorAlert)monitor.AlertsQueue.Dequeue();
+                monitor.AlertsQueue.Add(new SecurityCenterMonitorAlert(0, DateTime.UtcNow.AddMinutes(-10), MonitorSchedule.Manual, 0f, 0, false, false, 5, raised.ProductName, raised.Status));
+                monitor.Execute();
+                Assert.Equal(AlertStatus.Resolved, monitor.AlertsQueue.Single().AlertStatus);
             }
         }
 
