@@ -324,26 +324,17 @@ namespace WindowsAgent
 
         public static bool Installed()
         {
-            var services = ServiceController.GetServices();
-            try
+            var installed = false;
+            foreach (var service in ServiceController.GetServices())
             {
-                foreach (var service in services)
+                if (service.ServiceName == VncServiceName)
                 {
-                    if (service.ServiceName == VncServiceName)
-                    {
-                        return true;
-                    }
+                    installed = true;
                 }
-            }
-            finally
-            {
-                foreach (var service in services)
-                {
-                    service.Dispose();
-                }
+                service.Dispose();
             }
 
-            return false;
+            return installed;
         }
 
         public static void Install()
