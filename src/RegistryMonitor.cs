@@ -1,121 +1,231 @@
 using System;
-using AlveNix.Cag.Core;
-using AlveNix.Cag.Core.Agent.ExtensionPoints;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
 using AlveNix.Cag.Core.Agent;
 using AlveNix.Cag.Core.Agent.DomainObjects;
+using AlveNix.Cag.Core.Agent.ExtensionPoints;
 using AlveNix.Cag.Core.Util;
+using Microsoft.Win32;
+using Mono.Addins;
+using System.Management;
+
 
 namespace WindowsAgent
 {
-	abstract class RegistryMonitor<T> : Monitor<MonitorData, T>
-		where T : MonitorAlert
-	{
-		private static RegistryWatcher _watcher = null;
-		private bool registeredWithWatcher = false;
-		private bool _scannedOnce = false;
-		private bool busy = false;
+    [Extension("/Core/Monitors", Id = "{23A80F22-1E76-2F4A-5E3F-FE1AE88DDCC8}")]
+    class RegistryMonitor : Monitor<MonitorData, CustomFieldsAlert>
+    {
+        private ManagementEventWatcher _watcher;
+        private bool _disposed;
 
-		public override MonitorSchedule Execute()
-		{
-			if (Disposed)
-				return MonitorSchedule.Remove;
+        private static string[] GetCustomFields()
+        {
+            string value = null; 
+            var customFields = new List<string>(5);
 
-			if (!_scannedOnce)
-			{
-				_scannedOnce = true;
-				CheckRegistryFields();
-			}
+            // Opened writable because values are deleted after reading; a missing key yields an
+            // empty array rather than an exception.
+            var key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\AlveNix", true);
+            try
+            {
+                if (key != null)
+                {
+                    // The array always has five slots in CustomN order, with null where a value is
+                    // absent or not a string, so slot i maps to Custom(i+1).
+                    for (int i = 0; i < 5; i++)
+                    {
+                        value = string.Format("Custom{0}", i + 1);
+                        customFields.Add(key.GetValue(value) as string);
+                        // Values are removed once read so they are reported only once; each
+                        // deletion raises another change event, which the busy flag absorbs while
+                        // the scan runs.
+                        if (customFields[i] != null)
+                            key.DeleteValue(value);
+                    }
+                }
+            }
+            finally
+            {
+                if (key != null)
+                    key.Close();
+            }
+            return customFields.ToArray();
+        }
 
-			return MonitorSchedule.Pause;
-		}
+        private bool busy;
+        private void _watcher_EventArrived(object sender, EventArrivedEventArgs e)
+        {
+            MainLoopTask getFields = null;
+            try
+            {
+                if (_disposed)
+                    throw new ObjectDisposedException(GetType().FullName);
 
-		public override void Initialize(System.Collections.IDictionary settings)
-		{
-			CreateWatcher("SOFTWARE\\AlveNix");
-			if (!registeredWithWatcher && _watcher != null)
-			{
-				_watcher.RegChanged += _watcher_EventArrived;
-				registeredWithWatcher = true;
-			}
-		}
+                if (getFields == null)
+                {
+                    getFields = new MainLoopTask(
+                        delegate
+                        {
+                            // The flag makes a burst of registry events schedule only one scan;
+                            // events that arrive while a scan is pending or running are logged and
+                            // dropped.
+                            if (!busy)
+                            {
+                                busy = true;
+                                Logger.Information("Scheduling custom field scanner");
+                                MainLoopTask task = null;
+                                if (task == null)
+                                {
+                                    task = delegate
+                                    {
+                                        Logger.Information("Running custom field scanner");
+                                        try
+                                        {
+                                            string[] fields = GetCustomFields();
 
-		void _watcher_EventArrived(object sender, EventArgs e)
-		{
-			if (Disposed)
-				return;
+                                            // A scan that finds no values, such as one triggered
+                                            // by the deletions above, adds or changes no alert.
+                                            if (!fields.All(s => s == null))
+                                            {
+                                                Logger.Information("Adding custom fields from registry");
+                                                int index = 1;
+                                                foreach (var field in fields)
+                                                {
+                                                    if (field != null)
+                                                        Logger.Information("Custom Field {0} - {1}", index, field);
+                                                    index++;
+                                                }
+                                                // Only the first queued alert is reused, so repeated
+                                                // changes before delivery collapse into one alert
+                                                // that carries the latest values and time.
+                                                if (AlertCount == 0)
+                                                {
+                                                    AlertsQueue.Enqueue(new CustomFieldsAlert(DateTime.Now, fields));
+                                                }
+                                                else
+                                                { //set the values to the existing alert
+                                                    var CurrentAlert = (CustomFieldsAlert)AlertsQueue.Peek();
+                                                    CurrentAlert.Fields = fields;
+                                                    CurrentAlert.TimeTaken = DateTime.Now;
+                                                }
+                                            }
+                                        }
+                                        finally
+                                        {
+                                            // Cleared in finally so a failed scan does not leave
+                                            // the flag set and block every later scan.
+                                            busy = false;
+                                            Logger.Information("Ending custom field scanner");
+                                        }
+                                    };
+                                }
+                                // The ten-second delay lets an administrator finish writing
+                                // several CustomN values before they are read and removed
+                                // together.
+                                MainLoop.QueueTimeout(task, TimeSpan.FromSeconds(10));
+                            }
+                            else
+                            {
+                                Logger.Information("Custom field scanner already scheduled");
+                            }
+                        }
+                        );
+                }
+                // The handler runs on a WMI thread, so the scheduling work is handed to the main
+                // loop and the busy flag is touched only there.
+                MainLoop.QueueWait(getFields);
+            }
+            catch (Exception error)
+            {
+                Logger.Warning("RegistryMonitor_OnWatchedEvent - " + error.Message);                
+                Logger.Warning(error.StackTrace);
+            }
 
-			try
-			{
-				CheckRegistryFields();
-			}
-			catch (Exception ex)
-			{
-				Logger.Warning("RegistryMonitor - OnWatchedEvent - " + ex.Message);
-				Logger.Warning(ex.StackTrace);
-			}
-		}
+        }
+        /// <summary>
+        /// The monitor works from registry events, so scheduled runs do nothing; it asks for a
+        /// retry only after disposal.
+        /// </summary>
+        public override MonitorSchedule Execute()
+        {
+            if (_disposed)
+                return MonitorSchedule.Retry;
 
-		void CheckRegistryFields()
-		{
-			MainLoop.QueueWait(() =>
-			{
-				if (IsDisposed || busy)
-					return;
+            return MonitorSchedule.NotRequired;
+        }
 
-				busy = true;
+        public override void Initialize(System.Collections.IDictionary settings)
+        {
+            CreateWatcher();
+        }
 
-				MainLoop.QueueTimeout(() =>
-				{
-					try
-					{
-						GetCustomFields();
-					}
-					catch (Exception ex)
-					{
-						Logger.Warning("{0} Could not get custom fields {1}", GetType(), ex.Message);
-					}
-					finally
-					{
-						busy = false;
-					}
-				}, TimeSpan.FromSeconds(10));
-			});
-		}
+        protected override void Dispose(bool disposing)
+        {
+            if (!_disposed)
+            {
+                if (_watcher != null)
+                {
+                    // Unsubscribed before disposal so no event arrives on a released watcher.
+                    _watcher.EventArrived -= _watcher_EventArrived;
+                    _watcher.Dispose();
+                }
+                _disposed = true;
+            }
+        }
 
-		protected abstract void GetCustomFields();
+        /// <summary>
+        /// Builds the filter for Custom1 to Custom5, giving " AND (ValueName='Custom1' OR ... OR
+        /// ValueName='Custom5')"; the range must match the five slots read above.
+        /// </summary>
+        string ValueNameQuery()
+        {
+            var query = new StringBuilder(" AND (ValueName='Custom1'");
+            for (int i = 2; i < 6; i++)
+                query.Append(string.Format(" OR ValueName='Custom{0}'", i));
+            query.Append(")");
 
-		protected override void Dispose(bool disposing)
-		{
-			if (Disposed)
-				return;
+            return query.ToString();
+        }
 
-			if (_watcher != null)
-				_watcher.RegChanged -= _watcher_EventArrived;
-		}
+        void CreateWatcher()
+        {
+            if (_watcher == null)
+            {
+                try
+                {
+                    ConnectionOptions Conn = new ConnectionOptions();
+                    // Privileges are enabled on the connection for the registry event provider.
+                    Conn.EnablePrivileges = true;
+                    ManagementScope Scope = new ManagementScope(ManagementPath.DefaultPath, Conn);
 
-		private void CreateWatcher(string regpath)
-		{
-			if (_watcher == null)
-			{
-				try
-				{
-					Logger.Information("Watching registry tree at {0}", regpath);
-					_watcher = new RegistryWatcher(Microsoft.Win32.RegistryHive.LocalMachine, regpath);
-					_watcher.Start();
-				}
-				catch (Exception e)
-				{
-					Logger.Warning("RegistryMonitor - Failed to Start: {0}", e.Message);
-					// A watcher that did not start is not kept, so the next Initialize tries again.
-					_watcher = null;
-				}
-			}
-		}
+                    // Backslashes are doubled for WQL inside the C# literal, so the query sees
+                    // SOFTWARE\\AlveNix for the single-backslash path.
+                    string queryString = "SELECT * FROM RegistryValueChangeEvent " +
+                                            "WHERE Hive = 'HKEY_LOCAL_MACHINE'" +
+                                            "AND KeyPath = 'SOFTWARE\\\\AlveNix'" + ValueNameQuery();
 
+                    EventQuery query = new WqlEventQuery(queryString);
+                    _watcher = new ManagementEventWatcher(Scope, query);
+                    _watcher.Start();
+                    _watcher.EventArrived += _watcher_EventArrived;
+                }
+                catch (Exception error)
+                {
+                    Logger.Warning("RegistryMonitor - Failed to Start: {0}", error.Message);                
+                }
+            }
+        }
 
-		public override bool CanSuspend
-		{
-			get { return false; }
-		}
-	}
+        public override bool CanSuspend
+        {
+            get { return false; }
+        }
+
+        public override string ToString()
+        {
+            return string.Format("RegistryMonitor - {0}", "CustomFields");
+        }
+
+    }
 }
