@@ -37,12 +37,12 @@ namespace WindowsAgent
                     var scope =
                         new ManagementScope(ManagementPath.DefaultPath, connectionOptions);
 
-                    var instance = new WqlEventQuery(
+                    var query = new WqlEventQuery(
                         "__InstanceCreationEvent",
                         new TimeSpan(0, 0, 1),
                         "TargetInstance isa \"Win32_NTLogEvent\"");
 
-                    _watcher = new ManagementEventWatcher(scope, instance);
+                    _watcher = new ManagementEventWatcher(scope, query);
                     _watcher.Start();
                 }
             }
@@ -63,20 +63,20 @@ namespace WindowsAgent
             }
             try
             {
-                using (var olbe = ev.NewEvent["TargetInstance"] as ManagementBaseObject)
+                using (var logEvent = ev.NewEvent["TargetInstance"] as ManagementBaseObject)
                 {
-                    if (olbe != null)
+                    if (logEvent != null)
                     {
-                        var logfile = olbe["Logfile"] != null ? olbe["Logfile"].ToString() : string.Empty;
-                        var sourceName = olbe[SourceName] != null ? olbe[SourceName].ToString() : string.Empty;
-                        var eventCode = olbe[EventCode].ToString();
-                        var eventType = olbe["Type"].ToString();
-                        var message = (string)olbe["Message"] ?? string.Empty;
+                        var logfile = logEvent["Logfile"] != null ? logEvent["Logfile"].ToString() : string.Empty;
+                        var sourceName = logEvent[SourceName] != null ? logEvent[SourceName].ToString() : string.Empty;
+                        var eventCode = logEvent[EventCode].ToString();
+                        var eventType = logEvent["Type"].ToString();
+                        var message = (string)logEvent["Message"] ?? string.Empty;
 
                         // If no message available, use InsertionStrings
                         if (string.IsNullOrEmpty(message))
                         {
-                            var insertionStrings = olbe["InsertionStrings"] as string[];
+                            var insertionStrings = logEvent["InsertionStrings"] as string[];
                             if (insertionStrings != null && insertionStrings.Length > 0)
                             {
                                 message = string.Join(" ", insertionStrings.Where(s => !string.IsNullOrEmpty(s)).ToArray());

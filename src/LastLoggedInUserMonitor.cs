@@ -94,12 +94,12 @@ namespace WindowsAgent
 
                 var scope = new ManagementScope(ManagementPath.DefaultPath, connectionOptions);
 
-                var instance = new WqlEventQuery(
+                var query = new WqlEventQuery(
                     "__InstanceModificationEvent",
                     new TimeSpan(0, 0, 3),
                     "TargetInstance isa \"Win32_ComputerSystem\"");
 
-                _watcher = new ManagementEventWatcher(scope, instance);
+                _watcher = new ManagementEventWatcher(scope, query);
                 _watcher.Start();
             }
         }

@@ -21,7 +21,7 @@ namespace WindowsAgent
 
         private static string[] GetCustomFields()
         {
-            string value = null; 
+            string valueName = null;
             var customFields = new List<string>(5);
 
             // Opened writable because values are deleted after reading; a missing key yields an
@@ -35,13 +35,13 @@ namespace WindowsAgent
                     // absent or not a string, so slot i maps to Custom(i+1).
                     for (int i = 0; i < 5; i++)
                     {
-                        value = string.Format("Custom{0}", i + 1);
-                        customFields.Add(key.GetValue(value) as string);
+                        valueName = string.Format("Custom{0}", i + 1);
+                        customFields.Add(key.GetValue(valueName) as string);
                         // Values are removed once read so they are reported only once; each
                         // deletion raises another change event, which the busy flag absorbs while
                         // the scan runs.
                         if (customFields[i] != null)
-                            key.DeleteValue(value);
+                            key.DeleteValue(valueName);
                     }
                 }
             }
@@ -56,82 +56,74 @@ namespace WindowsAgent
         private bool busy;
         private void _watcher_EventArrived(object sender, EventArrivedEventArgs e)
         {
-            MainLoopTask getFields = null;
             try
             {
                 if (_disposed)
                     throw new ObjectDisposedException(GetType().FullName);
 
-                if (getFields == null)
-                {
-                    getFields = new MainLoopTask(
-                        delegate
+                var getFields = new MainLoopTask(
+                    delegate
+                    {
+                        // The flag makes a burst of registry events schedule only one scan;
+                        // events that arrive while a scan is pending or running are logged and
+                        // dropped.
+                        if (!busy)
                         {
-                            // The flag makes a burst of registry events schedule only one scan;
-                            // events that arrive while a scan is pending or running are logged and
-                            // dropped.
-                            if (!busy)
+                            busy = true;
+                            Logger.Information("Scheduling custom field scanner");
+                            MainLoopTask task = delegate
                             {
-                                busy = true;
-                                Logger.Information("Scheduling custom field scanner");
-                                MainLoopTask task = null;
-                                if (task == null)
+                                Logger.Information("Running custom field scanner");
+                                try
                                 {
-                                    task = delegate
-                                    {
-                                        Logger.Information("Running custom field scanner");
-                                        try
-                                        {
-                                            string[] fields = GetCustomFields();
+                                    string[] fields = GetCustomFields();
 
-                                            // A scan that finds no values, such as one triggered
-                                            // by the deletions above, adds or changes no alert.
-                                            if (!fields.All(s => s == null))
-                                            {
-                                                Logger.Information("Adding custom fields from registry");
-                                                int index = 1;
-                                                foreach (var field in fields)
-                                                {
-                                                    if (field != null)
-                                                        Logger.Information("Custom Field {0} - {1}", index, field);
-                                                    index++;
-                                                }
-                                                // Only the first queued alert is reused, so repeated
-                                                // changes before delivery collapse into one alert
-                                                // that carries the latest values and time.
-                                                if (AlertCount == 0)
-                                                {
-                                                    AlertsQueue.Enqueue(new CustomFieldsAlert(DateTime.Now, fields));
-                                                }
-                                                else
-                                                { //set the values to the existing alert
-                                                    var CurrentAlert = (CustomFieldsAlert)AlertsQueue.Peek();
-                                                    CurrentAlert.Fields = fields;
-                                                    CurrentAlert.TimeTaken = DateTime.Now;
-                                                }
-                                            }
-                                        }
-                                        finally
+                                    // A scan that finds no values, such as one triggered
+                                    // by the deletions above, adds or changes no alert.
+                                    if (!fields.All(s => s == null))
+                                    {
+                                        Logger.Information("Adding custom fields from registry");
+                                        int index = 1;
+                                        foreach (var field in fields)
                                         {
-                                            // Cleared in finally so a failed scan does not leave
-                                            // the flag set and block every later scan.
-                                            busy = false;
-                                            Logger.Information("Ending custom field scanner");
+                                            if (field != null)
+                                                Logger.Information("Custom Field {0} - {1}", index, field);
+                                            index++;
                                         }
-                                    };
+                                        // Only the first queued alert is reused, so repeated
+                                        // changes before delivery collapse into one alert
+                                        // that carries the latest values and time.
+                                        if (AlertCount == 0)
+                                        {
+                                            AlertsQueue.Enqueue(new CustomFieldsAlert(DateTime.Now, fields));
+                                        }
+                                        else
+                                        { //set the values to the existing alert
+                                            var currentAlert = (CustomFieldsAlert)AlertsQueue.Peek();
+                                            currentAlert.Fields = fields;
+                                            currentAlert.TimeTaken = DateTime.Now;
+                                        }
+                                    }
                                 }
-                                // The ten-second delay lets an administrator finish writing
-                                // several CustomN values before they are read and removed
-                                // together.
-                                MainLoop.QueueTimeout(task, TimeSpan.FromSeconds(10));
-                            }
-                            else
-                            {
-                                Logger.Information("Custom field scanner already scheduled");
-                            }
+                                finally
+                                {
+                                    // Cleared in finally so a failed scan does not leave
+                                    // the flag set and block every later scan.
+                                    busy = false;
+                                    Logger.Information("Ending custom field scanner");
+                                }
+                            };
+                            // The ten-second delay lets an administrator finish writing
+                            // several CustomN values before they are read and removed
+                            // together.
+                            MainLoop.QueueTimeout(task, TimeSpan.FromSeconds(10));
                         }
-                        );
-                }
+                        else
+                        {
+                            Logger.Information("Custom field scanner already scheduled");
+                        }
+                    }
+                    );
                 // The handler runs on a WMI thread, so the scheduling work is handed to the main
                 // loop and the busy flag is touched only there.
                 MainLoop.QueueWait(getFields);
@@ -194,10 +186,10 @@ namespace WindowsAgent
             {
                 try
                 {
-                    ConnectionOptions Conn = new ConnectionOptions();
+                    ConnectionOptions connectionOptions = new ConnectionOptions();
                     // Privileges are enabled on the connection for the registry event provider.
-                    Conn.EnablePrivileges = true;
-                    ManagementScope Scope = new ManagementScope(ManagementPath.DefaultPath, Conn);
+                    connectionOptions.EnablePrivileges = true;
+                    ManagementScope scope = new ManagementScope(ManagementPath.DefaultPath, connectionOptions);
 
                     // Backslashes are doubled for WQL inside the C# literal, so the query sees
                     // SOFTWARE\\AlveNix for the single-backslash path.
@@ -206,7 +198,7 @@ namespace WindowsAgent
                                             "AND KeyPath = 'SOFTWARE\\\\AlveNix'" + ValueNameQuery();
 
                     EventQuery query = new WqlEventQuery(queryString);
-                    _watcher = new ManagementEventWatcher(Scope, query);
+                    _watcher = new ManagementEventWatcher(scope, query);
                     _watcher.Start();
                     _watcher.EventArrived += _watcher_EventArrived;
                 }

@@ -197,10 +197,10 @@ namespace WindowsAgent
                 {
                     // Only the first service whose name matches the pattern is bound; later
                     // matches are ignored.
-                    var firstOrDefault = ServiceController.GetServices().FirstOrDefault(s => s.ServiceName.Like(serviceNamePattern));
-                    if (firstOrDefault != null)
+                    var match = ServiceController.GetServices().FirstOrDefault(s => s.ServiceName.Like(serviceNamePattern));
+                    if (match != null)
                     {
-                        _serviceController = new ServiceController(firstOrDefault.ServiceName);
+                        _serviceController = new ServiceController(match.ServiceName);
                     }
                 }
                 else
@@ -248,9 +248,9 @@ namespace WindowsAgent
         {
             try
             {
-                using (var oService = new ManagementObject(new ManagementPath("Win32_Service.Name='" + _serviceController.ServiceName + "'")))
+                using (var service = new ManagementObject(new ManagementPath("Win32_Service.Name='" + _serviceController.ServiceName + "'")))
                 {
-                    return oService["StartMode"].ToString();
+                    return service["StartMode"].ToString();
                 }
             }
             catch (Exception)

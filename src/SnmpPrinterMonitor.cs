@@ -166,7 +166,7 @@ namespace WindowsAgent
                         // Example: level 30 and capacity 200 give 30 / 200 * 100 = 15; the cast
                         // truncates, so 19.9 would become 19. The result is used only when both
                         // values are positive.
-                        var percentRemaining = (int)((double)printerMarkerLevel / (double)printerMarkerMaxCapacity * 100);
+                        var percentRemaining = (int)((double)printerMarkerLevel / printerMarkerMaxCapacity * 100);
 
                         // Valid printer marker found
                         if (printerMarkerMaxCapacity > 0 && printerMarkerLevel > 0)
@@ -235,7 +235,7 @@ namespace WindowsAgent
         public override string ToString()
         {
             return String.Format(CultureInfo.InvariantCulture, "SnmpPrinterMonitor - '{0}', {1}, {2}%",
-                ((SnmpPrinterMonitorData)MonitorData).IpAddress, ((SnmpPrinterMonitorData)MonitorData).MacAddress, MonitorData.ThreshHold);
+                MonitorData.IpAddress, MonitorData.MacAddress, MonitorData.ThreshHold);
         }
         #endregion // Monitor Base Class
     }

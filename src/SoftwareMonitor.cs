@@ -76,10 +76,10 @@ namespace WindowsAgent
             {
                 try
                 {
-                    var rw = new RegistryWatcher(root.Item1, root.Item2);
-                    rw.RegChanged += WatcherEventArrived;
-                    rw.Start();
-                    _watchers.Add(rw);
+                    var watcher = new RegistryWatcher(root.Item1, root.Item2);
+                    watcher.RegChanged += WatcherEventArrived;
+                    watcher.Start();
+                    _watchers.Add(watcher);
                 }
                 catch (Exception e)
                 {
