@@ -26,8 +26,8 @@ namespace WindowsAgent
                             MacAddress = PhysicalAddress.Parse(x.GetPropertyValue("MACAddress").ToString().Replace(":", string.Empty)).GetAddressBytes(),
                             PnpDeviceId = x.GetPropertyValue("PNPDeviceID").ToString()
                         })
-                    .Where(_ => DeviceIdConst.KnownNonUniqueMac.All(
-                        mac => !mac.SequenceEqual(_.MacAddress)
+                    .Where(nic => DeviceIdConst.KnownNonUniqueMac.All(
+                        mac => !mac.SequenceEqual(nic.MacAddress)
                     ))
                     .FirstOrDefault();
                 

@@ -32,9 +32,8 @@ namespace WindowsAgent
         {
             try
             {
-                const string str = "SELECT * FROM Win32_Process";
                 var managementScope = new ManagementScope(@"\\localhost\root\CIMV2", new ConnectionOptions());
-                var query = new ObjectQuery(str);
+                var query = new ObjectQuery("SELECT * FROM Win32_Process");
                 using (ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher(managementScope, query))
                 {
                     ManagementObjectCollection managementObjectCollection = managementObjectSearcher.Get();
@@ -47,16 +46,16 @@ namespace WindowsAgent
                     DateTime parentCreationDate = ManagementDateTimeConverter.ToDateTime(parent.GetPropertyValue("CreationDate").ToString());
                     foreach (ManagementObject current in managementObjectCollection)
                     {
-                        int num = int.Parse(current.GetPropertyValue("ProcessId").ToString(), CultureInfo.InvariantCulture);
+                        int childId = int.Parse(current.GetPropertyValue("ProcessId").ToString(), CultureInfo.InvariantCulture);
                         if (current.GetPropertyValue("ParentProcessId").ToString() == processId.ToString() &&
                             ManagementDateTimeConverter.ToDateTime(current.GetPropertyValue("CreationDate").ToString()) > parentCreationDate)
                         {
-                            KillChildren(num);
+                            KillChildren(childId);
                             Logger.Info("Killing child process - " + current.GetPropertyValue("Caption"));
-                            Process processById = Process.GetProcessById(num);
-                            if (!processById.HasExited)
+                            Process child = Process.GetProcessById(childId);
+                            if (!child.HasExited)
                             {
-                                processById.Kill();
+                                child.Kill();
                             }
                         }
                     }
@@ -128,12 +127,12 @@ namespace WindowsAgent
             return listProcesses;
         }
 
-        public static string GetProcessUserName(IntPtr pToken)
+        public static string GetProcessUserName(IntPtr processHandle)
         {
             try
             {
                 IntPtr token;
-                if (NativeMethods.OpenProcessToken(pToken, TokenAccessLevels.Query, out token))
+                if (NativeMethods.OpenProcessToken(processHandle, TokenAccessLevels.Query, out token))
                 {
                     try
                     {
@@ -158,12 +157,12 @@ namespace WindowsAgent
         {
             if (process != null)
             {
-                string str = GetProcessUserName(process.Handle);
-                if (str != null && str.Contains(@"\"))
+                string userName = GetProcessUserName(process.Handle);
+                if (userName != null && userName.Contains(@"\"))
                 {
-                    str = str.Split(new[] { '\\' })[1];
+                    userName = userName.Split(new[] { '\\' })[1];
                 }
-                return str;
+                return userName;
             }
             return null;
         }

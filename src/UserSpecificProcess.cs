@@ -107,7 +107,7 @@ namespace WindowsAgent
 
                 startupInfo.cb = Marshal.SizeOf(typeof(ProcessStartupInfo));
                 
-                SafeTokenHandle childToken = null;
+                SafeTokenHandle childThread = null;
 
                 SafeFileHandle parentOutputHandle, childOutputHandle, parentErrorHandle, childErrorHandle;
                 CreatePipe(out parentOutputHandle, out childOutputHandle, false);
@@ -188,7 +188,7 @@ namespace WindowsAgent
                     if (processInformation.hThread != IntPtr.Zero &&
                         processInformation.hThread != NativeMethods.INVALID_HANDLE_VALUE)
                     {
-                        childToken = new SafeTokenHandle(processInformation.hThread);
+                        childThread = new SafeTokenHandle(processInformation.hThread);
                     }
                 }
 
@@ -240,10 +240,10 @@ namespace WindowsAgent
                         BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.InvokeMethod, null, this,
                         new Object[] {processInformation.dwProcessId});
 
-                // close tokens, and the process handle from creation (the one set above was opened for this object)
-                if (childToken != null)
+                // close the thread handle, and the process handle from creation (the one set above was opened for this object)
+                if (childThread != null)
                 {
-                    childToken.Close();
+                    childThread.Close();
                 }
                 NativeMethods.CloseHandle(processInformation.hProcess);
             

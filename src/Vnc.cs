@@ -20,7 +20,7 @@ namespace WindowsAgent
 
         public void Setup()
         {
-            bool isException = false;
+            bool succeeded = false;
             string exceptionMessage = string.Empty;
 
             bool woodmereIsReady = true;
@@ -61,7 +61,7 @@ namespace WindowsAgent
 
                     if (exceptionMessage.Length == 0)
                     {
-                        isException = true;
+                        succeeded = true;
                     }
                 }
                 else
@@ -71,12 +71,12 @@ namespace WindowsAgent
             }
             else
             {
-                isException = true;
+                succeeded = true;
                 SetSoftwareSASGeneration();
                 VncService.ResetLastStartRequest();
             }
 
-            if (isException == false)
+            if (!succeeded)
             {
                 throw new ApplicationException(exceptionMessage);
             }
@@ -102,7 +102,7 @@ namespace WindowsAgent
             const string subkeySoft = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System";
             RegistryView view;
 
-            if (Environment.Is64BitOperatingSystem == true)
+            if (Environment.Is64BitOperatingSystem)
             {
                 view = RegistryView.Registry64; //64-bit version, the one the system reads, also from a 32-bit process
             }

@@ -9,7 +9,7 @@ namespace WindowsAgent
     internal class WmiServiceProcess : IDisposable
     {
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
-        private readonly ManagementBaseObject _manage;
+        private readonly ManagementBaseObject _service;
         private readonly string _pathName;
         private readonly string _description;
         private string _displayName;
@@ -27,7 +27,7 @@ namespace WindowsAgent
                 {
                     if (enumerator.MoveNext())
                     {
-                        _manage = enumerator.Current;
+                        _service = enumerator.Current;
                         return;
                     }
                 }
@@ -48,11 +48,11 @@ namespace WindowsAgent
         {
             var servicesDictionary = new Dictionary<string, WmiServiceProcess>();
 
-            using (ManagementObjectSearcher worker = new ManagementObjectSearcher("select Name, StartMode, ProcessId, ServiceType, PathName, Description from Win32_Service"))
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("select Name, StartMode, ProcessId, ServiceType, PathName, Description from Win32_Service"))
             {
                 try
                 {
-                    using (ManagementObjectCollection collection = worker.Get())
+                    using (ManagementObjectCollection collection = searcher.Get())
                     {
                         using (ManagementObjectCollection.ManagementObjectEnumerator enumerator = collection.GetEnumerator())
                         {
@@ -64,12 +64,12 @@ namespace WindowsAgent
                                     {
                                         break;
                                     }
-                                    var manage = enumerator.Current;
-                                    if (manage != null)
+                                    var service = enumerator.Current;
+                                    if (service != null)
                                     {
-                                        var descriptionObject = manage["Description"];
+                                        var descriptionObject = service["Description"];
                                         var descriptionValue = (descriptionObject == null) ? string.Empty : descriptionObject.ToString();
-                                        servicesDictionary.Add(manage["Name"].ToString(), new WmiServiceProcess(manage["PathName"].ToString(), descriptionValue, manage["ServiceType"].ToString(), manage["StartMode"].ToString(), Convert.ToInt32(manage["ProcessId"], CultureInfo.InvariantCulture)));
+                                        servicesDictionary.Add(service["Name"].ToString(), new WmiServiceProcess(service["PathName"].ToString(), descriptionValue, service["ServiceType"].ToString(), service["StartMode"].ToString(), Convert.ToInt32(service["ProcessId"], CultureInfo.InvariantCulture)));
                                     }
                                 }
                                 catch (Exception ex)
@@ -89,18 +89,18 @@ namespace WindowsAgent
             return servicesDictionary;
         }
 
-        public string PathName => !string.IsNullOrEmpty(_pathName) ? _pathName : (_manage["PathName"] == null ? string.Empty : _manage["PathName"].ToString());
-        public string Description => _manage != null && string.IsNullOrEmpty(_description) ? (_manage["Description"] == null ? string.Empty : _manage["Description"].ToString()) : _description;
-        public string DisplayName => _manage == null || !string.IsNullOrEmpty(_displayName) ? _displayName : (_displayName = _manage["DisplayName"] == null ? string.Empty : _manage["DisplayName"].ToString());
-        public string ServiceType => !string.IsNullOrEmpty(_serviceType) ? _serviceType : _manage["ServiceType"].ToString();
-        public string StartType => !string.IsNullOrEmpty(_startType) ? _startType : _manage["StartMode"].ToString();
-        public int ProcessId => _processId ?? Convert.ToInt32(_manage["ProcessId"], CultureInfo.InvariantCulture);
+        public string PathName => !string.IsNullOrEmpty(_pathName) ? _pathName : (_service["PathName"] == null ? string.Empty : _service["PathName"].ToString());
+        public string Description => _service != null && string.IsNullOrEmpty(_description) ? (_service["Description"] == null ? string.Empty : _service["Description"].ToString()) : _description;
+        public string DisplayName => _service == null || !string.IsNullOrEmpty(_displayName) ? _displayName : (_displayName = _service["DisplayName"] == null ? string.Empty : _service["DisplayName"].ToString());
+        public string ServiceType => !string.IsNullOrEmpty(_serviceType) ? _serviceType : _service["ServiceType"].ToString();
+        public string StartType => !string.IsNullOrEmpty(_startType) ? _startType : _service["StartMode"].ToString();
+        public int ProcessId => _processId ?? Convert.ToInt32(_service["ProcessId"], CultureInfo.InvariantCulture);
 
         void IDisposable.Dispose()
         {
-            if (_manage != null)
+            if (_service != null)
             {
-                _manage.Dispose();
+                _service.Dispose();
             }
         }
     }

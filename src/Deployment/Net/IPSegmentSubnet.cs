@@ -17,8 +17,8 @@ namespace WindowsAgent.Deployment.Net
             }
 
             _address = address;
-            var _bytes = BitConverter.GetBytes(mask >= 32 ? uint.MaxValue : ~(uint.MaxValue >> mask));
-            _mask = new IPAddress(Reverse(_bytes));
+            var bytes = BitConverter.GetBytes(mask >= 32 ? uint.MaxValue : ~(uint.MaxValue >> mask));
+            _mask = new IPAddress(Reverse(bytes));
         }
         public IPSegmentSubnet(IPAddress address, IPAddress mask)
         {
@@ -48,9 +48,9 @@ namespace WindowsAgent.Deployment.Net
             var from = address & mask;
             var to = address | ~mask;
 
-            var ifrom = new IPAddress(Reverse(BitConverter.GetBytes(from)));
-            var ito = new IPAddress(Reverse(BitConverter.GetBytes(to)));
-            return new IPSegmentRange(ifrom, ito);
+            var fromAddress = new IPAddress(Reverse(BitConverter.GetBytes(from)));
+            var toAddress = new IPAddress(Reverse(BitConverter.GetBytes(to)));
+            return new IPSegmentRange(fromAddress, toAddress);
         }
 
 

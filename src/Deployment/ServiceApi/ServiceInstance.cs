@@ -64,7 +64,7 @@ namespace WindowsAgent.Deployment.ServiceApi
         /// A shared placeholder with no manager, a zero handle and a null Name, exposed through
         /// Null.
         /// </summary>
-        private static readonly ServiceInstance _this = new ServiceInstance();
+        private static readonly ServiceInstance _null = new ServiceInstance();
 
 
         private ServiceInstance()
@@ -212,6 +212,6 @@ namespace WindowsAgent.Deployment.ServiceApi
         /// Callers get the same single instance every time, so setting its handle affects every
         /// holder.
         /// </summary>
-        public static ServiceInstance Null { get { return _this; } }
+        public static ServiceInstance Null { get { return _null; } }
     }
 }
