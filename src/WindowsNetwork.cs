@@ -50,12 +50,12 @@ namespace WindowsAgent
 
         internal static IEnumerable<string> GetComputerNames(out int resultCode)
         {
-            var srv_type = (int)ServerListType.Workstation | (int)ServerListType.Server;
+            var serverType = (int)ServerListType.Workstation | (int)ServerListType.Server;
             var pBuf = IntPtr.Zero;
             int entriesRead, totalEntries, resumeHandle;
 
-            var nativetInfoSize = Marshal.SizeOf(typeof(SERVER_INFO_100));
-            resultCode = NetServerEnum(null, 100, ref pBuf, -1, out entriesRead, out totalEntries, srv_type, null, out resumeHandle);
+            var infoSize = Marshal.SizeOf(typeof(SERVER_INFO_100));
+            resultCode = NetServerEnum(null, 100, ref pBuf, -1, out entriesRead, out totalEntries, serverType, null, out resumeHandle);
 
             Logger.Information(string.Format("NetServerEnum result:{0}, Entries:{1}", resultCode, totalEntries));
 
@@ -64,9 +64,9 @@ namespace WindowsAgent
             {
                 for (var i = 0; i < entriesRead; i++)
                 {
-                    var pBufOffset = new IntPtr(pBuf.ToInt64() + i * nativetInfoSize);
-                    var v = (SERVER_INFO_100)Marshal.PtrToStructure(pBufOffset, typeof(SERVER_INFO_100));
-                    results.Add(v.name);
+                    var pBufOffset = new IntPtr(pBuf.ToInt64() + i * infoSize);
+                    var serverInfo = (SERVER_INFO_100)Marshal.PtrToStructure(pBufOffset, typeof(SERVER_INFO_100));
+                    results.Add(serverInfo.name);
                 }
             }
 
@@ -278,9 +278,9 @@ namespace WindowsAgent
             return networkResource;
         }
 
-        private void EnumerateResources(object obj, NetworkResource networkResource, ResourceScope scope, ResourceType type, ResourceUsage usage, NetworkResourceFoundEvent callback)
+        private void EnumerateResources(object parentNode, NetworkResource networkResource, ResourceScope scope, ResourceType type, ResourceUsage usage, NetworkResourceFoundEvent callback)
         {
-            var result = WNetOpenEnum(scope, type, usage, obj, out var enumHandle);
+            var result = WNetOpenEnum(scope, type, usage, parentNode, out var enumHandle);
             if (result != 0)
             {
                 Logger.Information("NET WNetOpenEnum returned " + result);
@@ -361,9 +361,9 @@ namespace WindowsAgent
             IEnumerable<String> computerNames = WindowsNetwork.GetComputerNames(out var resultCode);
             if (resultCode == (int)WindowsNetwork.NERR.NO_ERROR)
             {
-                foreach (String n in computerNames)
+                foreach (String name in computerNames)
                 {
-                    resources.Add(new NetworkResource { RemoteName = n });
+                    resources.Add(new NetworkResource { RemoteName = name });
                 }
             }
             return resources;
@@ -430,13 +430,13 @@ namespace WindowsAgent
             var osType = new Dictionary<string, string>();
 
             var nicAddresses = GetAllNetworkInterfaceIpAddresses();
-            foreach (var p in nicAddresses)
+            foreach (var nicAddress in nicAddresses)
             {
-                var subnetMask = GetSubnetMask(p);
+                var subnetMask = GetSubnetMask(nicAddress);
 
                 if (subnetMask != null)
                 {
-                    var ipSegment = new IpSegment(p.ToString(), subnetMask.ToString());
+                    var ipSegment = new IpSegment(nicAddress.ToString(), subnetMask.ToString());
 
                     using (var socket = new Socket(AddressFamily.InterNetwork, SocketType.Raw, ProtocolType.Icmp)
                     {
@@ -455,9 +455,9 @@ namespace WindowsAgent
 
                                 try
                                 {
-                                    var num = new IcmpMessage((byte)Type.EchoRequest, (byte)Code.EchoRequest, 12345, 0,
+                                    var icmpMessage = new IcmpMessage((byte)Type.EchoRequest, (byte)Code.EchoRequest, 12345, 0,
                                         Encoding.ASCII.GetBytes(ipStr));
-                                    var icmpAttemptPacket = num.GetBytes();
+                                    var icmpAttemptPacket = icmpMessage.GetBytes();
                                     socket.SendTo(icmpAttemptPacket, endPoint);
                                 }
                                 catch (Exception)
@@ -502,8 +502,8 @@ namespace WindowsAgent
                         var subnetMask = GetSubnetMask(i);
 
                         var ipDecimal = IpHelpers.ParseIp(ip);
-                        var hostId = IpHelpers.ParseIp(subnetMask.ToString());
-                        var subnetBroadCastIp = (ipDecimal & (~hostId)) == (~hostId);
+                        var subnetMaskDecimal = IpHelpers.ParseIp(subnetMask.ToString());
+                        var subnetBroadCastIp = (ipDecimal & (~subnetMaskDecimal)) == (~subnetMaskDecimal);
 
                         if (IpSegment.AddressInRange(arpEntry.Address, i, subnetMask) && !subnetBroadCastIp)
                         {
@@ -536,7 +536,7 @@ namespace WindowsAgent
 
                     if (device.SNMPEnabled)
                     {
-                        using (var p = new SNMPSocket { SocketTimeout = 1000 })
+                        using (var snmpSocket = new SNMPSocket { SocketTimeout = 1000 })
                         {
                             var request = new SNMPPacket
                             {
@@ -549,7 +549,7 @@ namespace WindowsAgent
                             try
                             {
                                 request.ObjectID = "1.3.6.1.2.1.1.2.0"; // sysObjectID
-                                answer = p.Send(ip, request, snmpRetryCount);
+                                answer = snmpSocket.Send(ip, request, snmpRetryCount);
                                 if (answer != null && answer.Value != null)
                                 {
                                     device.SNMPObjectID = answer.Value.ToString();
@@ -559,7 +559,7 @@ namespace WindowsAgent
                             try
                             {
                                 request.ObjectID = "1.3.6.1.2.1.1.3.0"; // sysUpTime
-                                answer = p.Send(ip, request, snmpRetryCount);
+                                answer = snmpSocket.Send(ip, request, snmpRetryCount);
                                 if (answer != null && answer.Value != null)
                                 {
                                     device.Uptime = answer.Value.ToString();
@@ -569,7 +569,7 @@ namespace WindowsAgent
                             try
                             {
                                 request.ObjectID = "1.3.6.1.2.1.1.4.0"; // sysContact
-                                answer = p.Send(ip, request, snmpRetryCount);
+                                answer = snmpSocket.Send(ip, request, snmpRetryCount);
                                 if (answer != null && answer.Value != null)
                                 {
                                     device.SNMPContact = answer.Value.ToString();
@@ -579,7 +579,7 @@ namespace WindowsAgent
                             try
                             {
                                 request.ObjectID = "1.3.6.1.2.1.1.5.0"; // sysName
-                                answer = p.Send(ip, request, snmpRetryCount);
+                                answer = snmpSocket.Send(ip, request, snmpRetryCount);
                                 if (answer != null && answer.Value != null)
                                 {
                                     device.SNMPName = answer.Value.ToString();
@@ -589,7 +589,7 @@ namespace WindowsAgent
                             try
                             {
                                 request.ObjectID = "1.3.6.1.2.1.1.6.0"; // sysLocation
-                                answer = p.Send(ip, request, snmpRetryCount);
+                                answer = snmpSocket.Send(ip, request, snmpRetryCount);
                                 if (answer != null && answer.Value != null)
                                 {
                                     device.SNMPLocation = answer.Value.ToString();
@@ -598,7 +598,7 @@ namespace WindowsAgent
                             catch { }
 
 
-            string[] snmpOidElements = string.IsNullOrEmpty(device.SNMPObjectID) ? null : device.SNMPObjectID.Split('.');
+                            string[] snmpOidElements = string.IsNullOrEmpty(device.SNMPObjectID) ? null : device.SNMPObjectID.Split('.');
                             if (snmpOidElements != null && snmpOidElements.Length > 6)
                             {
                                 device.SNMPPrivateEnterpriseNumber = snmpOidElements[6];
@@ -609,25 +609,25 @@ namespace WindowsAgent
                             }
 
 
-                            if (device is PrinterNetworkDevice)
+                            if (device is PrinterNetworkDevice printer)
                             {
                                 try
                                 {
                                     request.ObjectID = "1.3.6.1.2.1.25.3.2.1.3.1"; // HR device - model
-                                    answer = p.Send(ip, request, snmpRetryCount);
+                                    answer = snmpSocket.Send(ip, request, snmpRetryCount);
                                     if (answer != null && answer.Value != null)
                                     {
-                                        ((PrinterNetworkDevice)device).Model = answer.Value.ToString();
+                                        printer.Model = answer.Value.ToString();
                                     }
                                 }
                                 catch { }
                                 try
                                 {
                                     request.ObjectID = "1.3.6.1.2.1.43.10.2.1.4.1.1"; // printer - # printed pages
-                                    answer = p.Send(ip, request, snmpRetryCount);
+                                    answer = snmpSocket.Send(ip, request, snmpRetryCount);
                                     if (answer != null && answer.Value != null)
                                     {
-                                        ((PrinterNetworkDevice)device).PrintedPageCount = Convert.ToInt32(answer.Value);
+                                        printer.PrintedPageCount = Convert.ToInt32(answer.Value);
                                     }
                                 }
                                 catch { }
@@ -635,23 +635,23 @@ namespace WindowsAgent
                                 {
                                     for (var marker = 0; marker < 100; marker++)
                                     {
-                                        ((PrinterNetworkDevice)device).PrinterMarkerSupplies.Add(new MarkerSupply());
-                                        int count = ((PrinterNetworkDevice)device).PrinterMarkerSupplies.Count - 1;
+                                        printer.PrinterMarkerSupplies.Add(new MarkerSupply());
+                                        int supplyIndex = printer.PrinterMarkerSupplies.Count - 1;
 
                                         try
                                         {
                                             request.ObjectID = String.Format("1.3.6.1.2.1.43.11.1.1.2.1.{0}", marker + 1);
-                                            answer = p.Send(ip, request, snmpRetryCount);
+                                            answer = snmpSocket.Send(ip, request, snmpRetryCount);
                                             if (answer != null && answer.Error != 0)
                                             {
-                                                ((PrinterNetworkDevice)device).PrinterMarkerSupplies.RemoveAt(count);
+                                                printer.PrinterMarkerSupplies.RemoveAt(supplyIndex);
                                                 continue;
                                             }
                                             else
                                             {
                                                 if (answer != null && answer.Value != null)
                                                 {
-                                                    ((PrinterNetworkDevice)device).PrinterMarkerSupplies[count].Index = marker + 1;
+                                                    printer.PrinterMarkerSupplies[supplyIndex].Index = marker + 1;
                                                 }
                                             }
                                         }
@@ -660,60 +660,60 @@ namespace WindowsAgent
                                         try
                                         {
                                             request.ObjectID = String.Format("1.3.6.1.2.1.43.11.1.1.4.1.{0}", marker + 1);
-                                            answer = p.Send(ip, request, snmpRetryCount);
+                                            answer = snmpSocket.Send(ip, request, snmpRetryCount);
                                             if (answer != null && answer.Value != null)
                                             {
-                                                ((PrinterNetworkDevice)device).PrinterMarkerSupplies[count].Class = Convert.ToInt32(answer.Value);
+                                                printer.PrinterMarkerSupplies[supplyIndex].Class = Convert.ToInt32(answer.Value);
                                             }
                                         }
                                         catch { }
                                         try
                                         {
                                             request.ObjectID = string.Format("1.3.6.1.2.1.43.11.1.1.5.1.{0}", marker + 1); // printer - marker supply type
-                                            answer = p.Send(ip, request, snmpRetryCount);
+                                            answer = snmpSocket.Send(ip, request, snmpRetryCount);
                                             if (answer != null && answer.Value != null)
                                             {
-                                                ((PrinterNetworkDevice)device).PrinterMarkerSupplies[count].Type = Convert.ToInt32(answer.Value);
+                                                printer.PrinterMarkerSupplies[supplyIndex].Type = Convert.ToInt32(answer.Value);
                                             }
                                         }
                                         catch { }
                                         try
                                         {
                                             request.ObjectID = string.Format("1.3.6.1.2.1.43.11.1.1.6.1.{0}", marker + 1); // printer - marker supply
-                                            answer = p.Send(ip, request, snmpRetryCount);
+                                            answer = snmpSocket.Send(ip, request, snmpRetryCount);
                                             if (answer != null && answer.Value != null)
                                             {
-                                                ((PrinterNetworkDevice)device).PrinterMarkerSupplies[count].Description = answer.Value.ToString();
+                                                printer.PrinterMarkerSupplies[supplyIndex].Description = answer.Value.ToString();
                                             }
                                         }
                                         catch { }
                                         try
                                         {
                                             request.ObjectID = string.Format("1.3.6.1.2.1.43.11.1.1.7.1.{0}", marker + 1);
-                                            answer = p.Send(ip, request, snmpRetryCount);
+                                            answer = snmpSocket.Send(ip, request, snmpRetryCount);
                                             if (answer != null && answer.Value != null)
                                             {
-                                                ((PrinterNetworkDevice)device).PrinterMarkerSupplies[count].SupplyUnit = Convert.ToInt32(answer.Value);
+                                                printer.PrinterMarkerSupplies[supplyIndex].SupplyUnit = Convert.ToInt32(answer.Value);
                                             }
                                         }
                                         catch { }
                                         try
                                         {
                                             request.ObjectID = string.Format("1.3.6.1.2.1.43.11.1.1.8.1.{0}", marker + 1);
-                                            answer = p.Send(ip, request, snmpRetryCount);
+                                            answer = snmpSocket.Send(ip, request, snmpRetryCount);
                                             if (answer != null && answer.Value != null)
                                             {
-                                                ((PrinterNetworkDevice)device).PrinterMarkerSupplies[count].MaxCapacity = Convert.ToInt32(answer.Value);
+                                                printer.PrinterMarkerSupplies[supplyIndex].MaxCapacity = Convert.ToInt32(answer.Value);
                                             }
                                         }
                                         catch { }
                                         try
                                         {
                                             request.ObjectID = string.Format("1.3.6.1.2.1.43.11.1.1.9.1.{0}", marker + 1);
-                                            answer = p.Send(ip, request, snmpRetryCount);
+                                            answer = snmpSocket.Send(ip, request, snmpRetryCount);
                                             if (answer != null && answer.Value != null)
                                             {
-                                                ((PrinterNetworkDevice)device).PrinterMarkerSupplies[count].SuppliesLevel = Convert.ToInt32(answer.Value);
+                                                printer.PrinterMarkerSupplies[supplyIndex].SuppliesLevel = Convert.ToInt32(answer.Value);
                                             }
                                         }
                                         catch { }
@@ -766,11 +766,11 @@ namespace WindowsAgent
                     Community = "public",
                     ObjectID = "1.3.6.1.2.1.1.1.0" // general description
                 };
-                using (var p = new SNMPSocket { SocketTimeout = 1000 })
+                using (var snmpSocket = new SNMPSocket { SocketTimeout = 1000 })
                 {
                     try
                     {
-                        snmpPacket = p.Send(ipAddress, snmpPacket, snmpRetryCount);
+                        snmpPacket = snmpSocket.Send(ipAddress, snmpPacket, snmpRetryCount);
                     }
                     catch (Exception)
                     {
@@ -780,7 +780,7 @@ namespace WindowsAgent
                     // Check for SNMP enabled print device
                     if (snmpPacket != null)
                     {
-                        var SNMPPacketDeviceType = new SNMPPacket
+                        var deviceTypePacket = new SNMPPacket
                         {
                             PacketType = SnmpType.getRequest,
                             Community = "public",
@@ -789,16 +789,16 @@ namespace WindowsAgent
 
                         try
                         {
-                            SNMPPacketDeviceType = p.Send(ipAddress, SNMPPacketDeviceType, snmpRetryCount);
+                            deviceTypePacket = snmpSocket.Send(ipAddress, deviceTypePacket, snmpRetryCount);
                         }
                         catch (Exception)
                         {
-                            SNMPPacketDeviceType = null;
+                            deviceTypePacket = null;
                         }
 
-                        if (SNMPPacketDeviceType != null)
+                        if (deviceTypePacket != null)
                         {
-                            if (SNMPPacketDeviceType.Value != null)
+                            if (deviceTypePacket.Value != null)
                             {
                                 device = new PrinterNetworkDevice { DeviceType = "Printer" };
                             }
@@ -830,9 +830,8 @@ namespace WindowsAgent
                 {
                     try
                     {
-                        var NBNSObj = new NBNS();
-                        nbnsData = new NBNSData();
-                        nbnsData = NBNSObj.SendNBNSPacket(deviceRec.IPAddress.ToString(System.Globalization.CultureInfo.InvariantCulture), 137);
+                        var nbns = new NBNS();
+                        nbnsData = nbns.SendNBNSPacket(deviceRec.IPAddress, 137);
                         deviceRec.HostName = string.IsNullOrEmpty(deviceRec.HostName) ? nbnsData.NetbiosComputer : deviceRec.HostName;
                         deviceRec.MACAddress = string.IsNullOrEmpty(deviceRec.MACAddress) ? nbnsData.MacAddress : deviceRec.MACAddress;
                     }
@@ -921,16 +920,16 @@ namespace WindowsAgent
 
         public IPAddress GetNetworkAddress(IPAddress address, IPAddress subnetMask)
         {
-            byte[] ipAdressBytes = address.GetAddressBytes();
+            byte[] ipAddressBytes = address.GetAddressBytes();
             byte[] subnetMaskBytes = subnetMask.GetAddressBytes();
 
-            var broadcastAddress = new byte[ipAdressBytes.Length];
-            for (var i = 0; i < broadcastAddress.Length; i++)
+            var networkAddress = new byte[ipAddressBytes.Length];
+            for (var i = 0; i < networkAddress.Length; i++)
             {
-                broadcastAddress[i] = (byte)(ipAdressBytes[i] & subnetMaskBytes[i]);
+                networkAddress[i] = (byte)(ipAddressBytes[i] & subnetMaskBytes[i]);
             }
 
-            return new IPAddress(broadcastAddress);
+            return new IPAddress(networkAddress);
         }
 
         public IPAddress GetSubnetMask(IPAddress seedAddress)
@@ -980,12 +979,11 @@ namespace WindowsAgent
             {
                 using (var ping = new System.Net.NetworkInformation.Ping())
                 {
-                    var iPAddress = System.Net.IPAddress.Parse(ip);
-                    var data = "Ping";
-                    var buffer = Encoding.ASCII.GetBytes(data);
+                    var ipAddress = System.Net.IPAddress.Parse(ip);
+                    var buffer = Encoding.ASCII.GetBytes("Ping");
                     for (var i = 0; i < tries; i++)
                     {
-                        var reply = ping.Send(iPAddress, timeout, buffer);
+                        var reply = ping.Send(ipAddress, timeout, buffer);
                         if (reply.Status == System.Net.NetworkInformation.IPStatus.Success)
                         {
                             var os = string.Empty;
@@ -999,7 +997,7 @@ namespace WindowsAgent
                                 {
                                     try
                                     {
-                                        socket.Connect(iPAddress, 902); // vmware default management port num is 902
+                                        socket.Connect(ipAddress, 902); // vmware default management port num is 902
                                         os = "ESXi";
                                     }
                                     finally

@@ -74,7 +74,7 @@ namespace WindowsAgent.Networking
                     // little-endian host BitConverter returns them in the order IPAddress expects.
                     var address = new IPAddress(BitConverter.GetBytes(rows[index].dwAddr));
 
-                    if ((rows[index].dwType != 2) && (rows[index].dwPhysAddrLen == 6))
+                    if ((rows[index].dwType != 2) && (rows[index].dwPhysAddrLen == NativeConstants.Network.MACAddressLengthInBytes))
                     {
                         var bytes = new byte[rows[index].dwPhysAddrLen];
 

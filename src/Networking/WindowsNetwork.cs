@@ -110,14 +110,14 @@ namespace WindowsAgent.Networking
         }
 
         /// <summary>
-        /// Reads one container level: obj is null for the root and otherwise the native structure
+        /// Reads one container level: parentNode is null for the root and otherwise the native structure
         /// of the container to open, so every recursion has its own enumeration handle and 16 KB
         /// buffer, released when that level ends.
         /// </summary>
-        private static void EnumerateResources(object obj, NetworkResource networkResource, Network.ResourceScope scope, Network.ResourceType type, Network.ResourceUsage usage, NetworkResourceFoundEvent callback)
+        private static void EnumerateResources(object parentNode, NetworkResource networkResource, Network.ResourceScope scope, Network.ResourceType type, Network.ResourceUsage usage, NetworkResourceFoundEvent callback)
         {
             IntPtr enumHandle;
-            var result = Network.WNetOpenEnum(scope, type, usage, obj, out enumHandle);
+            var result = Network.WNetOpenEnum(scope, type, usage, parentNode, out enumHandle);
 
             // Any non-zero result is logged and leaves this node without children; the caller
             // carries on with its siblings.
@@ -361,15 +361,13 @@ namespace WindowsAgent.Networking
             var result = NativeMethods.Network.SendArp((int)ipAddress.ToUInt32(false), 0, macAddr, ref addrLen);
             if (result != 0)
             {
-                throw new Exception(String.Format(CultureInfo.InvariantCulture, string.Format("Error no. {0} occured while resolving MAC address of system {1}", result, ipAddress)), new Win32Exception(result));
+                throw new Exception(String.Format(CultureInfo.InvariantCulture, "Error no. {0} occured while resolving MAC address of system {1}", result, ipAddress), new Win32Exception(result));
             }
 
 
             // Same colon-separated upper-case hex as the ARP table entries, e.g. 00 1A 2B 3C 4D 5E
             // gives 00:1A:2B:3C:4D:5E, so both sources compare as equal strings.
-            var mac = string.Join(":", macAddr.Select(b => b.ToString("X2", CultureInfo.InvariantCulture)).ToArray());
-
-            return mac;
+            return string.Join(":", macAddr.Select(b => b.ToString("X2", CultureInfo.InvariantCulture)).ToArray());
         }
     }
 }
