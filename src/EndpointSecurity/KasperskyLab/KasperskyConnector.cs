@@ -206,7 +206,7 @@ namespace WindowsAgent.EndpointSecurity.KasperskyLab
             {
                 const string readKey = @"KasperskyLab\SetupFolders\";
 
-                using (RegistryKey rkRoot = Registry.LocalMachine.OpenSubKey((PlatformOperatingSystem.Is64Bit == true ? @"SOFTWARE\Wow6432Node\" : @"SOFTWARE\") + readKey))
+                using (RegistryKey rkRoot = Registry.LocalMachine.OpenSubKey((PlatformOperatingSystem.Is64Bit ? @"SOFTWARE\Wow6432Node\" : @"SOFTWARE\") + readKey))
                 {
                     if (rkRoot != null && rkRoot.GetValueNames().Length > 0)
                     {
@@ -235,15 +235,15 @@ namespace WindowsAgent.EndpointSecurity.KasperskyLab
             }
 
             // Try another approach
-            string path2 = Path.Combine(PlatformOperatingSystem.Is64Bit == true ? @"c:\Program Files (x86)\" : @"c:\Program Files\", @"Kaspersky Lab");
-            if (Directory.Exists(path2))
+            string programFolder = Path.Combine(PlatformOperatingSystem.Is64Bit ? @"c:\Program Files (x86)\" : @"c:\Program Files\", @"Kaspersky Lab");
+            if (Directory.Exists(programFolder))
             {
-                foreach (string str2 in Directory.GetDirectories(path2))
+                foreach (string folder in Directory.GetDirectories(programFolder))
                 {
-                    string str3 = Path.Combine(str2, command);
-                    if (File.Exists(str3))
+                    string candidate = Path.Combine(folder, command);
+                    if (File.Exists(candidate))
                     {
-                        return str3;
+                        return candidate;
                     }
                 }
             }

@@ -43,7 +43,7 @@ namespace WindowsAgent.EndpointSecurity.Webroot
             if (string.IsNullOrEmpty(wrsa))
                 return ConnectorReturnCode.ReturnErrorProductInstallationNotFound;
 
-            wrsaAppName = System.IO.Path.GetFileNameWithoutExtension(wrsa).ToString();
+            wrsaAppName = System.IO.Path.GetFileNameWithoutExtension(wrsa);
 
             if (!commands.Any())
             {
@@ -240,8 +240,8 @@ namespace WindowsAgent.EndpointSecurity.Webroot
                             continue;
                         }
 
-                        var arch = new[] { ".zip/", ".rar/" };
-                        foreach (var ext in arch)
+                        var archiveExtensions = new[] { ".zip/", ".rar/" };
+                        foreach (var ext in archiveExtensions)
                         {
                             if (item.RestorePath.IndexOf(ext, System.StringComparison.OrdinalIgnoreCase) >= 0)
                             {
@@ -325,9 +325,9 @@ namespace WindowsAgent.EndpointSecurity.Webroot
         {
             private readonly WebrootConnector m_connector;
 
-            public UpdateNowCommand(WebrootConnector mConnector)
+            public UpdateNowCommand(WebrootConnector connector)
             {
-                m_connector = mConnector;
+                m_connector = connector;
             }
 
             public EndpointSecurityCommandType CommandType => EndpointSecurityCommandType.UpdateNow;
