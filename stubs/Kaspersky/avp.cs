@@ -6,7 +6,7 @@
 // State: the file named by AVP_STATE, "name=value" lines: login, password (checked when present),
 // license (one line per installed licence, repeatable), setting.<name> (imported settings).
 // Exit codes: 0 done, 1 bad command or no state, 2 login or password wrong, 3 configuration file
-// missing or unreadable (after a good login), 4 licence not installed, 5 activation refused.
+// missing, unreadable or invalid (after a good login), 4 licence not installed, 5 activation refused.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -208,12 +208,12 @@ namespace Printer
             var reply = new List<byte> { request[0], request[1], 0x84, 0x00, 0, 0, 0, 1, 0, 0, 0, 0 };
             reply.AddRange(request.Skip(12).Take(34));
             reply.AddRange(new byte[] { 0, 0x21, 0, 1, 0, 0, 0, 0 });
-            var names = new[] { (byte)0x00, (byte)0x20 };
-            var rdLength = 1 + 18 * names.Length + 46;
+            var suffixes = new[] { (byte)0x00, (byte)0x20 };
+            var rdLength = 1 + 18 * suffixes.Length + 46;
             reply.Add((byte)(rdLength >> 8));
             reply.Add((byte)rdLength);
-            reply.Add((byte)names.Length);
-            foreach (var suffix in names)
+            reply.Add((byte)suffixes.Length);
+            foreach (var suffix in suffixes)
             {
                 reply.AddRange(Encoding.ASCII.GetBytes(name.ToUpperInvariant().PadRight(15).Substring(0, 15)));
                 reply.Add(suffix);

@@ -19,7 +19,7 @@ namespace WindowsAgent.Tests
 {
     public class ExtensionJobTests
     {
-        private const string Intel = "3C:52:82:11:22:33";
+        private const string IntelMac = "3C:52:82:11:22:33";
 
         [Fact]
         public void EventLogListsLogsWithEntryCounts()
@@ -56,9 +56,9 @@ namespace WindowsAgent.Tests
         {
             using (new StandInMachine(Adapter("Loopback", "02:00:4C:4F:4F:50", @"ROOT\NET\0000", false) +
                                       Adapter("VMware VMnet1", "00:50:56:C0:00:01", @"PCI\VEN_15AD\1", true) +
-                                      Adapter("Intel I219-LM", Intel, @"PCI\VEN_8086\3", true)))
+                                      Adapter("Intel I219-LM", IntelMac, @"PCI\VEN_8086\3", true)))
             {
-                Assert.Equal(Intel.Replace(':', '-'), BitConverter.ToString(Resolve<INicFilter>().Filter().MacAddress));
+                Assert.Equal(IntelMac.Replace(':', '-'), BitConverter.ToString(Resolve<INicFilter>().Filter().MacAddress));
                 Assert.Equal("Intel I219-LM", new NicFilter().Filter().Name);
             }
         }
@@ -167,7 +167,7 @@ namespace WindowsAgent.Tests
             var made = Enumerable.Range(1, parts.Length).Select(n => string.Join("\\", parts.Take(n)))
                 .FirstOrDefault(p => { using (var k = Registry.LocalMachine.OpenSubKey(p)) return k == null; });
             Registry.LocalMachine.CreateSubKey(key).Dispose();
-            var listener = new TcpListener(IPAddress.Loopback, 5900);
+            var listener = new TcpListener(IPAddress.Loopback, VncService.ListenPort);
             listener.Start();
             try
             {
@@ -201,7 +201,7 @@ namespace WindowsAgent.Tests
             {
                 // The port opens between the ninth and the last of the ten checks, one per second.
                 using (new StandInMachine(Service("uvnc_service", "Stopped")))
-                using (var timer = new Timer(_ => { listener = new TcpListener(IPAddress.Loopback, 5900); listener.Start(); }, null, 9500, Timeout.Infinite))
+                using (var timer = new Timer(_ => { listener = new TcpListener(IPAddress.Loopback, VncService.ListenPort); listener.Start(); }, null, 9500, Timeout.Infinite))
                 {
                     Resolve<ISetupVnc>().Setup();
 
