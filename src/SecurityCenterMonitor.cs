@@ -295,25 +295,25 @@ namespace WindowsAgent
                     {
                         try
                         {
-                        var item = _productStatus.SelectMany(kvp => kvp.Value).First(kvp2 => kvp2.Value == SecurityCenterStatus.Off_UpToDate || kvp2.Value == SecurityCenterStatus.Off_NotUpToDate);
-                        if (!string.IsNullOrEmpty(item.Key))
-                        {
+                            var item = _productStatus.SelectMany(kvp => kvp.Value).First(kvp2 => kvp2.Value == SecurityCenterStatus.Off_UpToDate || kvp2.Value == SecurityCenterStatus.Off_NotUpToDate);
+                            if (!string.IsNullOrEmpty(item.Key))
+                            {
 
-                            var alert = new SecurityCenterMonitorAlert(MonitorData.InstanceID, DateTime.UtcNow,
-                                                                        MonitorSchedule.Manual, MonitorData.Severity,
-                                                                        MonitorData.Response != null && MonitorData.Response.CreatesTicket,
-                                                                        MonitorData.Response != null && MonitorData.Response.SendsEmails,
-                                                                        MonitorData.AutoResolveMinutes,
-                                                                        0f,
-                                                                        item.Key,
-                                                                        false,
-                                                                        item.Value == SecurityCenterStatus.Off_UpToDate)
-                                                {
-                                                    Diagnostics = GetSecurityCenterDiagnostic()
-                                                };
-                            AlertsQueue.Add(alert);
-                            Logger.Info("{0}", alert);
-                        }
+                                var alert = new SecurityCenterMonitorAlert(MonitorData.InstanceID, DateTime.UtcNow,
+                                                                            MonitorSchedule.Manual, MonitorData.Severity,
+                                                                            MonitorData.Response != null && MonitorData.Response.CreatesTicket,
+                                                                            MonitorData.Response != null && MonitorData.Response.SendsEmails,
+                                                                            MonitorData.AutoResolveMinutes,
+                                                                            0f,
+                                                                            item.Key,
+                                                                            false,
+                                                                            item.Value == SecurityCenterStatus.Off_UpToDate)
+                                                    {
+                                                        Diagnostics = GetSecurityCenterDiagnostic()
+                                                    };
+                                AlertsQueue.Add(alert);
+                                Logger.Info("{0}", alert);
+                            }
                         }
                         catch (InvalidOperationException)
                         {

@@ -494,21 +494,21 @@ namespace WindowsAgent
                 {
                     var ip = arpEntry.Address.ToString();
                     bool ipFound = false;
-                    IPAddress snet = null;
-                    IPAddress nnet = null;
+                    IPAddress deviceSubnetMask = null;
+                    IPAddress deviceNetworkAddress = null;
 
-                    foreach (var i in ipAddrList)
+                    foreach (var localAddress in ipAddrList)
                     {
-                        var subnetMask = GetSubnetMask(i);
+                        var subnetMask = GetSubnetMask(localAddress);
 
                         var ipDecimal = IpHelpers.ParseIp(ip);
                         var subnetMaskDecimal = IpHelpers.ParseIp(subnetMask.ToString());
                         var subnetBroadCastIp = (ipDecimal & (~subnetMaskDecimal)) == (~subnetMaskDecimal);
 
-                        if (IpSegment.AddressInRange(arpEntry.Address, i, subnetMask) && !subnetBroadCastIp)
+                        if (IpSegment.AddressInRange(arpEntry.Address, localAddress, subnetMask) && !subnetBroadCastIp)
                         {
-                            snet = subnetMask;
-                            nnet = GetNetworkAddress(i, snet);
+                            deviceSubnetMask = subnetMask;
+                            deviceNetworkAddress = GetNetworkAddress(localAddress, deviceSubnetMask);
                             ipFound = true;
                             break;
                         }
@@ -519,8 +519,8 @@ namespace WindowsAgent
 
 
                     var device = CreateNetworkDevice(ip, snmpRetryCount);
-                    device.NetworkAddress = nnet != null ? nnet.ToString() : string.Empty;
-                    device.SubnetMask = snet != null ? snet.ToString() : string.Empty;
+                    device.NetworkAddress = deviceNetworkAddress != null ? deviceNetworkAddress.ToString() : string.Empty;
+                    device.SubnetMask = deviceSubnetMask != null ? deviceSubnetMask.ToString() : string.Empty;
                     lock (osType)
                     {
                         // Ping threads still running add to it under this lock.
